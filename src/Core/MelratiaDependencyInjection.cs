@@ -9,6 +9,8 @@ using CyreTra.Core.Common;
 using CyreTra.Core.Common.Storage;
 using CyreTra.Core.History.TaskHistory;
 using CyreTra.Core.Logging;
+using CyreTra.Core.SlashCommands;
+using CyreTra.Core.SlashCommands.Commands;
 using Rhino.UI;
 
 namespace CyreTra.Core
@@ -71,6 +73,21 @@ namespace CyreTra.Core
                     new GhCapabilitiesSyncPromptDecorator()
                 }));
             
+            // The chat's slash commands; /drawing only where the host supports it.
+            _services.AddSingleton<ISlashCommandRegistry>(sp =>
+            {
+                var registry = new SlashCommandRegistry();
+                registry.Register(new SyncCommand());
+                registry.Register(new SelectCommand());
+                registry.Register(new RenderCommand());
+                registry.Register(new GrasshopperCommand());
+                if (DrawingCommand.IsSupportedHost)
+                {
+                    registry.Register(new DrawingCommand());
+                }
+                return registry;
+            });
+
             // Build service provider
             _serviceProvider = _services.BuildServiceProvider();
             
@@ -134,6 +151,16 @@ namespace CyreTra.Core
         /// Active task history manager.
         /// </summary>
         public static ITaskHistoryManager TaskHistoryManager => GetRequiredService<ITaskHistoryManager>();
+
+        /// <summary>
+        /// The chat's slash commands.
+        /// </summary>
+        public static ISlashCommandRegistry SlashCommandRegistry => GetRequiredService<ISlashCommandRegistry>();
+
+        /// <summary>
+        /// Slash commands are offered while the services are up.
+        /// </summary>
+        public static bool IsSlashFeatureEnabled => _serviceProvider != null;
 
         /// <summary>
         /// Dispose all services and clean up

@@ -1025,7 +1025,7 @@ namespace CyreTra.Core.Adapter
             string sessionId = frame.GetValue("sessionId")?.ToString();
             string docGuid = frame.GetValue("docGUID")?.ToString();
             // The attempt decides whether this backend_ready belongs to it. Anything other than
-            // Committed or Replayed changes nothing here.
+            // Committed or DuplicateNoOp changes nothing here.
             BackendReadyOutcome outcome = _attempt.AcceptBackendReady(sessionId, docGuid);
 
             switch (outcome)
@@ -1056,7 +1056,7 @@ namespace CyreTra.Core.Adapter
                     ReportBoundStateAsync();
                     break;
 
-                case BackendReadyOutcome.Replayed:
+                case BackendReadyOutcome.DuplicateNoOp:
                     // A duplicate handshake frame — nothing to allocate.
                     Logger.Debug("[adapter] Repeated backend_ready for the same document — nothing allocated");
                     ReportBoundStateAsync();

@@ -8,11 +8,11 @@ namespace CyreTra.Core.Adapter;
 /// </summary>
 public readonly struct DocumentState
 {
-    /// <summary>(absolute path, document name) for every Grasshopper document currently open.</summary>
-    public IReadOnlyList<(string Path, string Name)> OpenGhDocs { get; }
+    /// <summary>(document id, document name) for every Grasshopper document currently open.</summary>
+    public IReadOnlyList<(string DocumentId, string DocumentName)> OpenGhDocs { get; }
 
     /// <summary>The active Grasshopper document, or the empty tuple when none is open.</summary>
-    public (string Path, string Name) ActiveGhDoc { get; }
+    public (string DocumentId, string DocumentName) ActiveGhDoc { get; }
 
     public bool IsGrasshopperWindowOpen { get; }
 
@@ -26,8 +26,8 @@ public readonly struct DocumentState
     public IReadOnlyList<(string Type, int Count)> SelectionCounts { get; }
 
     public DocumentState(
-        IReadOnlyList<(string Path, string Name)>? openGhDocs,
-        (string Path, string Name) activeGhDoc,
+        IReadOnlyList<(string DocumentId, string DocumentName)>? openGhDocs,
+        (string DocumentId, string DocumentName) activeGhDoc,
         bool isGrasshopperWindowOpen,
         string activeViewportName,
         string activeDisplayMode,

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CyreTra.Core.Chat;
 using CyreTra.Core.Logging;
 
 namespace CyreTra.Core.Client

@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CyreTra.Core.Client.Http;
 using CyreTra.Core.History;
 using CyreTra.Core.Logging;
 using CyreTra.Core.TaskManagement;

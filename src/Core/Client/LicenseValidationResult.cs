@@ -62,6 +62,11 @@ namespace CyreTra.Core.Client
         /// Error message when IsValid is false
         /// </summary>
         public string Message { get; set; }
+
+        /// <summary>
+        /// What the licence covers, e.g. "FULL".
+        /// </summary>
+        public string Scope { get; set; }
     }
 
     /// <summary>

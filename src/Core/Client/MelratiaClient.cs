@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CyreTra.Core.Adapter;
@@ -652,8 +653,8 @@ namespace CyreTra.Core.Client
                 webSocket = connectedSocket;
                 // Commands rejected by the bounded queue, capacity 32, are answered with a failed
                 // tool result instead of being dropped silently.
-                _commandQueue = new ToolCommandQueue(CommandQueueCapacity, (id, tool, reason) => SendToolResultAsync(CadToolResult.Failed(id, tool, reason)));
-                _commandWorker = _commandQueue.RunWorkerAsync(item => CadToolDispatcher.HandleCommandAsync(item.Tool, item.Parameters, item.Id, SendToolResultAsync), cancellationTokenSource.Token);
+                _commandQueue = new ToolCommandQueue(CommandQueueCapacity, item => CadToolDispatcher.HandleCommandAsync(item.Tool, item.Parameters, item.Id, SendToolResultAsync), (id, tool, reason) => SendToolResultAsync(CadToolResult.Failed(id, tool, reason)));
+                _commandWorker = _commandQueue.Start(cancellationTokenSource.Token);
                 // The receive loop is handed its own socket instance and not the field, so a later
                 // swap of the field cannot redirect it.
                 receiveTask = Task.Run(() => ReceiveMessagesAsync(connectedSocket, cancellationTokenSource.Token));

@@ -29,7 +29,7 @@ namespace CyreTra.Core.Functions
                 // name logged and returned belong to the document that was removed.
                 Utils.RunOnGhUiThread(() =>
                 {
-                    doc = Utils.ResolveTargetDocument(documentId, requireCanvasFallback: true);
+                    doc = Utils.ResolveTargetDocument(documentId, ensureReady: true);
                     // The id and name are read before RemoveDocument, so the reply can still
                     // report them after the document is gone.
                     capturedId = doc.DocumentID.ToString();

@@ -5,7 +5,6 @@ using Grasshopper.Kernel;
 using Rhino;
 using Newtonsoft.Json.Linq;
 using CyreTra.Core.Logging;
-using CyreTra.Core.Server;
 
 namespace CyreTra.Core.Functions
 {

@@ -3,7 +3,6 @@ using Grasshopper.Kernel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using CyreTra.Core.Logging;
-using CyreTra.Core.Server;
 
 namespace CyreTra.Core.Functions
 {

@@ -479,7 +479,7 @@ namespace CyreTra.Core.Functions
                 var documentId = parameters?["document_id"]?.ToString();
                 // The document is resolved, and checked by requireSolution, before any UI work, so
                 // an unknown id fails without touching the canvas.
-                GH_Document targetDoc = Utils.ResolveTargetDocument(documentId, requireSolution: true);
+                GH_Document targetDoc = Utils.ResolveTargetDocument(documentId, ensureReady: true);
 
                 // Canvas changes and the new solution have to run on the Grasshopper UI thread; an
                 // exception thrown inside is expected to reach the catch below.

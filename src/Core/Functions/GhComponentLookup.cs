@@ -27,19 +27,6 @@ namespace CyreTra.Core.Functions
         public bool Obsolete { get; set; }
     }
 
-    /// <summary>
-    /// Indirection over <see cref="GH_ComponentServer"/>'s two lookup paths (by GUID and by name)
-    /// plus the full catalog snapshot. The full catalog is built by iterating
-    /// <see cref="GH_ComponentServer.ObjectProxies"/>.
-    /// </summary>
-    internal interface IGhLiveComponentLookup
-    {
-        bool IsAvailable { get; }
-        GhLiveComponentInfo? FindByGuid(Guid guid);
-        GhLiveComponentInfo? FindByName(string name);
-        IReadOnlyList<GhLiveComponentInfo> EnumerateAll();
-    }
-
     internal class GhLiveComponentLookup : IGhLiveComponentLookup
     {
         /// <summary>

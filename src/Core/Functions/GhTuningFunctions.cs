@@ -33,7 +33,7 @@ namespace CyreTra.Core.Functions
                     ?? throw new ArgumentException("node is required.");
                 var ops = parameters?["operations"] as JArray
                     ?? throw new ArgumentException("operations array is required.");
-                var targetDoc = Utils.ResolveTargetDocument(parameters?["document_id"]?.ToString(), requireActive: true);
+                var targetDoc = Utils.ResolveTargetDocument(parameters?["document_id"]?.ToString(), ensureReady: true);
 
                 var instance = Utils.ResolveInstanceOrThrow(node, targetDoc);
                 // Script components are both GH_Component and IGH_VariableParameterComponent, and
@@ -60,7 +60,7 @@ namespace CyreTra.Core.Functions
                     comp.ExpireSolution(recompute: false);
                 });
                 // The solve is bounded at 15 s, within the 45 s tool timeout.
-                Utils.SolveSynchronously(comp.OnPingDocument(), solveTimeoutMs: 15000);
+                Utils.SolveSynchronously(comp.OnPingDocument(), timeoutMs: 15000);
 
                 return new JObject
                 {
@@ -339,7 +339,7 @@ namespace CyreTra.Core.Functions
                 var code = parameters?["code"]?.ToString()
                     ?? throw new ArgumentException("code is required.");
 
-                var targetDoc = Utils.ResolveTargetDocument(parameters?["document_id"]?.ToString(), requireActive: true);
+                var targetDoc = Utils.ResolveTargetDocument(parameters?["document_id"]?.ToString(), ensureReady: true);
 
                 var obj = Utils.ResolveInstanceOrThrow(node, targetDoc);
 
@@ -369,7 +369,7 @@ namespace CyreTra.Core.Functions
                 });
 
                 // Synchronous solve BEFORE returning the JSON, bounded at 15s.
-                var solveCompleted = Utils.SolveSynchronously(obj.OnPingDocument(), solveTimeoutMs: 15000);
+                var solveCompleted = Utils.SolveSynchronously(obj.OnPingDocument(), timeoutMs: 15000);
 
                 // Report runtime errors/warnings and an output summary after the solve.
                 // Read on the GH UI thread so it doesn't race the solver.
@@ -472,7 +472,7 @@ namespace CyreTra.Core.Functions
                 var nodeRef = parameters?["node"]?.ToString()
                     ?? throw new ArgumentException("node is required.");
 
-                var targetDoc = Utils.ResolveTargetDocument(parameters?["document_id"]?.ToString(), requireActive: true);
+                var targetDoc = Utils.ResolveTargetDocument(parameters?["document_id"]?.ToString(), ensureReady: true);
 
                 var instance = Utils.ResolveInstanceOrThrow(nodeRef, targetDoc);
                 // Only GH_ButtonObject is accepted; any other node throws before the document is
@@ -545,7 +545,7 @@ namespace CyreTra.Core.Functions
                 var fromPortRef   = Utils.ParsePortRef(parameters?["from_port"], "from_port");
                 var oldToPortRef  = Utils.ParsePortRef(parameters?["old_to_port"], "old_to_port");
                 var newToPortRef  = Utils.ParsePortRef(parameters?["new_to_port"], "new_to_port");
-                var targetDoc     = Utils.ResolveTargetDocument(parameters?["document_id"]?.ToString(), requireActive: true);
+                var targetDoc     = Utils.ResolveTargetDocument(parameters?["document_id"]?.ToString(), ensureReady: true);
 
                 // Resolve the source port and the current target port.
                 var (_, source) = Utils.GetPort(rawToNode, fromPortRef.PortName, isInput: false, targetDoc);

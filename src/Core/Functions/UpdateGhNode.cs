@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Grasshopper.Kernel;
 using Newtonsoft.Json.Linq;
 using CyreTra.Core.Logging;
-using CyreTra.Core.MelratiaAgent.Tools;
 using Rhino;
 
 namespace CyreTra.Core.Functions

@@ -2,7 +2,6 @@ using System;
 using Grasshopper.Kernel;
 using Newtonsoft.Json.Linq;
 using CyreTra.Core.Logging;
-using CyreTra.Core.MelratiaAgent.Tools;
 using Rhino;
 
 namespace CyreTra.Core.Functions

@@ -13,7 +13,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace CyreTra.Core.Functions
 {

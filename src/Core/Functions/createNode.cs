@@ -7,7 +7,6 @@ using Grasshopper.Kernel.Special;
 using Grasshopper.Kernel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using CyreTra.Core.Server;
 using Component = Grasshopper.Kernel.GH_Component;
 using CyreTra.Core.Logging;
 

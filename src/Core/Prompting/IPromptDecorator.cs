@@ -6,8 +6,8 @@ namespace CyreTra.Core.Prompting
     public interface IPromptDecorator
     {
         /// <summary>
-        /// ctx is nullable, so an implementation must also handle a call with no context.
+        /// The pipeline always passes a context.
         /// </summary>
-        string Decorate(string prompt, PromptDecorationContext? ctx);
+        string Decorate(string prompt, PromptDecorationContext ctx);
     }
 }

@@ -1041,7 +1041,7 @@ namespace CyreTra.UI.ViewModels
                         OnPropertyChanged(nameof(ButtonEnabled));
                         (ButtonActionCommand as RelayCommand)?.RaiseCanExecuteChanged();
                     }
-                    else if (cohortAtClickTime == AuthCohort.NoToken)
+                    else if (cohortAtClickTime == AuthCohort.None)
                     {
                         ErrorMessage = MelratiaDependencyInjection.AccountManager.HasStoredAccount()
                             ? "Your sign-in has expired.\nOpen Melratia to sign in again."

@@ -4,33 +4,20 @@ using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
 using Rhino.UI;
-using CyreTra.Core.Api;
 using CyreTra.Core.Common;
 using CyreTra.Core.Config;
 using CyreTra.Core.Events;
 using CyreTra.Core.Logging;
-using CyreTra.Core.Management;
 using CyreTra.Core.TaskManagement;
-using UploadVersion = CyreTra.Core.TaskManagement.UploadVersion;
 using MelratiaDependencyInjection = CyreTra.Core.MelratiaDependencyInjection;
-using CyreTra.UI.Utilities;
 using CyreTra.UI.Views.Base;
 using SmartSelectionContextMenu = CyreTra.UI.Controls.Views.SmartSelectionContextMenu;
-using CyreTra.UI.Controls.Components;
 using CyreTra.UI.Models;
 using RhinoView = Rhino.Display.RhinoView;
 using CyreTra.Core.GrasshopperCapabilities;
 using DotEtoRhino = CyreTra.UI.Views.Base;
 using CyreTra.Core.SlashCommands;
 using CyreTra.Core.SlashCommands.Commands;
-using CyreTra.UI.Views.Forms;
-using CyreTra.UI.Controls.Components.Cards;
-using CyreTra.UI.Controls.Components.Cards.Views;
-using CyreTra.UI.Views.Web;
-using CyreTra.UI.Resources;
-using ConversationMessageArea = CyreTra.UI.Controls.Components.ConversationMessageArea;
-using ShowPreviewCardMessage = CyreTra.UI.Controls.Components.Messages.ShowPreviewCardMessage;
-using ConversationHistoryNavigator = CyreTra.UI.Controls.Components.ConversationHistoryNavigator;
 
 namespace CyreTra.UI.Views
 {

@@ -95,9 +95,9 @@ namespace CyreTra.UI.Views
                 // The cache loads the store only when it holds no index. The async load is blocked
                 // on synchronously here, so the first call can stall the UI thread until it
                 // completes.
-                var index = CyreTra.Core.GrasshopperCapabilities.GrasshopperCapabilityIndexCache.Shared.GetOrLoad(
+                var index = global::CyreTra.Core.GrasshopperCapabilities.GrasshopperCapabilityIndexCache.Shared.GetOrLoad(
                     () => {
-                        var store = new CyreTra.Core.GrasshopperCapabilities.GrasshopperCapabilityIndexStore(
+                        var store = new global::CyreTra.Core.GrasshopperCapabilities.GrasshopperCapabilityIndexStore(
                             "grasshopper_capability_index_v1");
                         return store.LoadAsync().GetAwaiter().GetResult();
                     });
@@ -165,7 +165,7 @@ namespace CyreTra.UI.Views
                     return;
                 }
 
-                var shouldShow = CyreTra.Core.MelratiaDependencyInjection.IsSlashFeatureEnabled
+                var shouldShow = global::CyreTra.Core.MelratiaDependencyInjection.IsSlashFeatureEnabled
                     && !InputHasRecognizedSlashCommand();
 
                 // Visible is written only on a change, to avoid needless relayout on every
@@ -211,7 +211,7 @@ namespace CyreTra.UI.Views
                 return false;
             }
 
-            return CyreTra.Core.MelratiaDependencyInjection.SlashCommandRegistry
+            return global::CyreTra.Core.MelratiaDependencyInjection.SlashCommandRegistry
                 .HasCommand(commandPart);
         }
 
@@ -460,7 +460,7 @@ namespace CyreTra.UI.Views
                     _slashCommandsButton.UpdateIcons(
                         "Melratia.Assets.Images.AgentChat.slash functions-default.svg",
                         "Melratia.Assets.Images.AgentChat.slash functions-hover.svg");
-                    _slashCommandsButton.Visible = CyreTra.Core.MelratiaDependencyInjection.IsSlashFeatureEnabled
+                    _slashCommandsButton.Visible = global::CyreTra.Core.MelratiaDependencyInjection.IsSlashFeatureEnabled
                         && !InputHasRecognizedSlashCommand();
                     _inputBox.SetPlaceholder(ResolvePlaceholder(hasConversation));
                     break;
@@ -493,7 +493,7 @@ namespace CyreTra.UI.Views
                     _slashCommandsButton.UpdateIcons(
                         "Melratia.Assets.Images.AgentChat.gh-plugin-default.svg",
                         "Melratia.Assets.Images.AgentChat.gh-plugin-hover.svg");
-                    _slashCommandsButton.Visible = CyreTra.Core.MelratiaDependencyInjection.IsSlashFeatureEnabled;
+                    _slashCommandsButton.Visible = global::CyreTra.Core.MelratiaDependencyInjection.IsSlashFeatureEnabled;
                     break;
 
                 case ChatInputMode.CollapsedResultMode:

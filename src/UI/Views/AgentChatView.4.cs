@@ -12,16 +12,11 @@ using Rhino;
 using Rhino.UI.Controls;
 using CyreTra.Core.Client;
 using CyreTra.UI.Styles;
-using CyreTra.UI.Components.Chat;
-using CyreTra.UI.Components.Common;
 using CyreTra.UI.Controls;
 using CyreTra.UI.Views.Base;
 using CyreTra.UI.ViewModels;
-using CyreTra.UI.Services;
-using CyreTra.UI.Dialogs;
 using CyreTra.Core.Logging;
 using CyreTra.Core.SlashCommands;
-using CyreTra.UI.Views.Components;
 using CyreTra.Core.TaskManagement;
 using CyreTra.Core;
 using Newtonsoft.Json.Linq;
@@ -77,7 +72,7 @@ public partial class AgentChatView
             var g = e.Graphics;
             g.AntiAlias = false;
             var lineColor = MelratiaTheme.MelratiaAccentLinesColor;
-            var pen = new Pen(Color.FromArgb(AnimationDurationMs, lineColor.Rb, lineColor.Gb, lineColor.Bb), 1f);
+            var pen = new Pen(Color.FromArgb(lineColor.Rb, lineColor.Gb, lineColor.Bb, AnimationDurationMs), 1f);
             g.DrawLine(pen, 0, 0, separator.Width, 0);
         };
         return separator;
@@ -215,7 +210,7 @@ public partial class AgentChatView
         // for this chat session (issue #459). The slash command handler already
         // gates on IsSupportedHost — repeat the gate here so we never set a
         // decorated flag from an unsupported host even if the slash path bypassed it.
-        bool isDrawingMode = CyreTra.Core.SlashCommands.Commands.DrawingCommand.IsSupportedHost
+        bool isDrawingMode = global::CyreTra.Core.SlashCommands.Commands.DrawingCommand.IsSupportedHost
             && prompt != null
             && prompt.IndexOf("/drawing", StringComparison.OrdinalIgnoreCase) >= 0;
 
@@ -356,18 +351,18 @@ public partial class AgentChatView
             Logger.Warning("Selection summary collection failed; sending without rhino_selection decoration: " + ex.Message);
         }
 
-        var promptContext = new CyreTra.Core.Prompting.PromptDecorationContext(
-            IsRenderMode: isRenderMode,
-            IsToolResultInjection: toolResultInjection != null,  // Issue #441 bypass
-            IsGrasshopperMode: isGrasshopperMode,
-            GhEditorOpened: ghEditorOpened,
-            OpenGhDocuments: openGhDocuments,
-            ActiveGhDocument: activeGhDocument,
-            ViewportName: viewportName,
-            ViewportDisplayMode: viewportDisplayMode,
-            IsSyncMode: isSyncMode,
-            SelectionSummary: selectionSummary,
-            IsDrawingMode: isDrawingMode);
+        var promptContext = new global::CyreTra.Core.Prompting.PromptDecorationContext(
+            isRenderMode: isRenderMode,
+            isToolResultInjection: toolResultInjection != null,  // Issue #441 bypass
+            isGrasshopperMode: isGrasshopperMode,
+            isGrasshopperWindowOpen: ghEditorOpened,
+            openGhDocs: openGhDocuments,
+            activeGhDoc: activeGhDocument,
+            activeViewportName: viewportName,
+            activeDisplayMode: viewportDisplayMode,
+            isSyncMode: isSyncMode,
+            selectionCounts: selectionSummary,
+            isDrawingMode: isDrawingMode);
 
         // Decorate receives the raw prompt, which may be null for a tool-result injection. Its
         // length is logged as 0 in that case.
@@ -508,7 +503,7 @@ public partial class AgentChatView
         // otherwise keep it open so the user can retry or choose to close.
         if (!_approvalTimedOut)
         {
-            CloseApprovalWindow(force: true);
+            CloseApprovalWindow(restoreChatVisibility: true);
         }
 
         _waitingCancellation?.Dispose();

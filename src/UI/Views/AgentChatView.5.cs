@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Task = System.Threading.Tasks.Task;
 using Eto.Drawing;
 using Eto.Forms;
 using Newtonsoft.Json.Linq;
@@ -13,12 +14,10 @@ using Rhino;
 using Rhino.UI.Controls;
 using CyreTra.Core;
 using CyreTra.Core.Client;
-using CyreTra.Core.Commands;
 using CyreTra.Core.Connection;
 using CyreTra.Core.History;
 using CyreTra.Core.Logging;
 using CyreTra.Core.TaskManagement;
-using CyreTra.UI.Controls.Common.TaskCards;
 using CyreTra.UI.Helpers;
 using CyreTra.UI.Views.Base;
 using CyreTra.UI.Styles;
@@ -33,11 +32,8 @@ using FontStyle = Eto.Drawing.FontStyle;
 using TextBox = Eto.Forms.TextBox;
 using CheckBox = Eto.Forms.CheckBox;
 using Orientation = Eto.Forms.Orientation;
-using FontWeight = Eto.Drawing.FontWeight;
 using Color = Eto.Drawing.Color;
-using TaskCard = CyreTra.UI.Controls.Common.TaskCards.TaskCard;
 using CyreTra.UI.Controls.Common;
-using CyreTra.UI.Controls.Common.Titlebar;
 using static CyreTra.Core.TaskManagement.ChatMessage;
 using Panel = Eto.Forms.Panel;
 using Grid = Eto.Forms.Grid;
@@ -48,8 +44,6 @@ using MessageBoxButtons = Eto.Forms.MessageBoxButtons;
 using MessageBoxType = Eto.Forms.MessageBoxType;
 using MessageBoxDefaultButton = Eto.Forms.MessageBoxDefaultButton;
 using static CyreTra.UI.Styles.MelratiaTheme;
-using CyreTra.Core.Client.APIs;
-using CyreTra.UI.Controls.Common.TaskCards.Renderers;
 using CyreTra.UI.Controls.Common.Buttons;
 using CyreTra.UI.Styles;
 
@@ -62,16 +56,6 @@ namespace CyreTra.UI.Views
         private static readonly string[] ExcludedAgenticPluginNames = new string[] { "Raven", "Ant" };
 
         private static readonly char[] PluginNameTokenSeparators = new char[] { ' ', '-', '_', '.', '(', ')', '/', ',' };
-
-        private static readonly string[] ThinkingTexts = new string[]
-        {
-            "Tapping my fingers...",
-            "Leaning in closer...",
-            "Sitting with it...",
-            "Pacing the floor...",
-            "Leveling it out...",
-            "Sanding it down..."
-        };
 
         // Leading <melratia:system ...>...</melratia:system> block prepended to user prompts
         private static readonly Regex _melratiaSystemTagRegex = new Regex(
@@ -529,7 +513,7 @@ namespace CyreTra.UI.Views
             // Opacity maps to alpha 0–255; at 1 the theme color is used unchanged.
             Color drawBgColor = _innerContainerOpacity >= 1f
                 ? bgColor
-                : Color.FromArgb((int)(_innerContainerOpacity * 255), bgColor.Rb, bgColor.Gb, bgColor.Bb);
+                : Color.FromArgb(bgColor.Rb, bgColor.Gb, bgColor.Bb, (int)(_innerContainerOpacity * 255));
 
             var rect = new RectangleF(0, 0, _innerContainer.Width, _innerContainer.Height);
             using (var path = GraphicsPathHelper.CreateRoundedRect(rect, 16))
@@ -914,58 +898,10 @@ namespace CyreTra.UI.Views
             // the fetch was in flight; a bumped epoch discards this result.
             var loadEpoch = _historyLoadEpoch;
 
-            _ = Task.Run(async () =>
-            {
-                List<ChatMessage> tasks;
-                try
-                {
-                    var resp = await conn.GetSessionTasksAsync(sessionId);
-                    tasks = resp.Tasks ?? new List<ChatMessage>();
-                    if (tasks.Count == 0)
-                    {
-                        Logger.Debug($"LoadHistoryIfNeeded: 0 tasks returned for session {sessionId}");
-                        // No history to show — release the visibility hold so the
-                        // file-switch flow doesn't leave the chat view hidden indefinitely.
-                        Rhino.RhinoApp.InvokeOnUiThread(() => TryRevealAfterHistoryLoad());
-                        return;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    // An awaited call can throw the ApiException directly or wrapped in an
-                    // AggregateException; both shapes are checked so the subscription dialog still
-                    // opens.
-                    var apiEx = ex as ApiException
-                                ?? (ex as AggregateException)?.Flatten()
-                                    .InnerExceptions.OfType<ApiException>().FirstOrDefault();
-                    if (apiEx != null) MelratiaErrorReporting.TryOpenSubscriptionDialogOnce(apiEx);
-                    Logger.Warning($"LoadHistoryIfNeeded: SDK history fetch failed: {ex.Message}");
-                    // Same reason — unblock the chat view so failures don't strand it.
-                    Rhino.RhinoApp.InvokeOnUiThread(() => TryRevealAfterHistoryLoad());
-                    return;
-                }
-
-                // These three loads run one after another, off the UI thread; nothing from them
-                // touches controls until the InvokeOnUiThread below.
-                var allMessages = await this.LoadAllMessagesForTasksAsync(baseUrl, tasks);
-                var allResults = await this.LoadAllResultsForTasksAsync(baseUrl, tasks);
-                var allTitles = await this.LoadAllTitlesForTasksAsync(baseUrl, tasks);
-                var sortedTasks = this.SortTasksBySequence(tasks);
-
-                RhinoApp.InvokeOnUiThread(new Action(() =>
-                {
-                    // Drop the result if the history state was reset while this
-                    // background fetch was in flight.
-                    if (_historyLoadEpoch != loadEpoch)
-                        return;
-                    // Checked again on the UI thread because cards may have been added while the
-                    // fetch ran; populating then would mix replayed history with live tasks.
-                    if (_taskListContainer == null || _taskListContainer.TaskCards.Count > 0)
-                        return;
-
-                    this.PopulateTaskListContainer(sortedTasks, allMessages, allResults, allTitles);
-                }));
-            });
+            _ = FetchAndRestoreRecentHistoryAsync(baseUrl, sessionId, loadEpoch,
+                onNoHistory: TryRevealAfterHistoryLoad,
+                onResumedAfterInterruption: UpdateNewTaskButtonState,
+                onRestored: ScrollConversationToBottom);
         }
 
         private List<ChatMessage> StripDecorationsFromLoadedMessages(List<ChatMessage> messages)

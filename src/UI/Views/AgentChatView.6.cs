@@ -6,7 +6,7 @@ using Rhino;
 using CyreTra.Core.Client;
 using CyreTra.Core.History;
 using CyreTra.Core.Logging;
-using CyreTra.Core.MelratiaDependencyInjection;
+using static CyreTra.Core.MelratiaDependencyInjection;
 using CyreTra.UI.Views.Base;
 using ChatMessage = CyreTra.Core.TaskManagement.ChatMessage;
 

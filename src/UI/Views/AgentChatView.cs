@@ -7,23 +7,13 @@ using Eto.Forms;
 using Grasshopper.Kernel;
 using Newtonsoft.Json.Linq;
 using CyreTra.Core;
-using CyreTra.Core.Agent.Skills;
 using CyreTra.Core.Client;
-using CyreTra.Core.Communication;
 using CyreTra.Core.Connection;
 using CyreTra.Core.Events;
 using CyreTra.Core.History;
-using CyreTra.Core.Http;
-using CyreTra.Core.Http.Models;
-using CyreTra.Core.Http.Services;
 using CyreTra.Core.Logging;
-using CyreTra.Core.Rhino;
 using CyreTra.Core.SlashCommands;
-using CyreTra.Core.Stickies;
-using CyreTra.Core.Stickies.Models;
 using CyreTra.Core.TaskManagement;
-using CyreTra.Core.Thread;
-using CyreTra.Core.Utilities;
 using CyreTra.UI.Controls.AgentChat;
 using CyreTra.UI.Controls.Common.Buttons;
 using CyreTra.UI.Controls.Views;
@@ -39,15 +29,6 @@ namespace CyreTra.UI.Views
     {
         #region Properties
         
-        #region Chat Session Identity
-
-            /// <summary>
-            /// Chat session identity for drafts, history, and persistence.
-            /// </summary>
-        private string CurrentChatSessionId { get; }
-        
-        #endregion
-
         /// <summary>
         /// This fixed width is also used for every size change in SetWindowHeight.
         /// </summary>
@@ -195,12 +176,12 @@ namespace CyreTra.UI.Views
         private HistoryNavigator _historyNavigator;
 
         // Current Rhino selection context (for smart selection menu)
-        private SelectionContext _currentSelectionContext = SelectionContext.Unknown;
+        private SelectionContext _currentSelectionContext = null;
 
         // Current window mode
         private ChatWindowMode _windowMode = ChatWindowMode.Collapsed;
-        private ChatInputMode _chatInputMode = ChatInputMode.NormalMode;
-        private ChatInputMode _previousChatInputMode = ChatInputMode.NormalMode;
+        private ChatInputMode _chatInputMode = ChatInputMode.AgentMode;
+        private ChatInputMode _previousChatInputMode = ChatInputMode.AgentMode;
         /// <summary>
         /// This is shown in the empty input box.
         /// </summary>
@@ -355,7 +336,7 @@ namespace CyreTra.UI.Views
             InitializePlaceholderState();
             // A linked local file skips file selection and goes straight to agent mode, but only
             // from the initial normal mode.
-            if (_hasLinkedFile && _chatInputMode == ChatInputMode.NormalMode)
+            if (_hasLinkedFile && _chatInputMode == ChatInputMode.AgentMode)
             {
                 ApplyState(ChatInputMode.AgentMode);
             }

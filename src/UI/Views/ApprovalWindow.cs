@@ -66,7 +66,7 @@ namespace CyreTra.UI.Views
             var titleLabel = new Label
             {
                 Text = $"Melratia has brewed {ResolveScriptDisplayName()}.\nThis may modify your file.",
-                Font = MelratiaTheme.GetFontRegular(14, isPointSize: true),
+                Font = MelratiaTheme.GetFontRegular(14),
                 TextColor = MelratiaTheme.MelratiaFontDarkColor,
                 TextAlignment = TextAlignment.Left,
                 Wrap = WrapMode.Word,
@@ -83,7 +83,7 @@ namespace CyreTra.UI.Views
             var dontrAskCaption = new Label
             {
                 Text = "Don't ask again for this file",
-                Font = MelratiaTheme.GetFontRegular(10, isPointSize: true),
+                Font = MelratiaTheme.GetFontRegular(10),
                 TextColor = MelratiaTheme.MelratiaFontMediumColor,
                 VerticalAlignment = VerticalAlignment.Center // anchor caption against the checkbox's vertical center
             };
@@ -220,6 +220,19 @@ namespace CyreTra.UI.Views
                 AgentFloatingButton.ButtonMoved -= _buttonMovedHandler;
                 _buttonMovedHandler = null;
             };
+        }
+
+        /// <summary>
+        /// Reports the first decision ("allow_once", "allow_session" or "reject") for this
+        /// request and closes the window; later clicks are ignored.
+        /// </summary>
+        private void Decide(string decision)
+        {
+            if (_decided)
+                return;
+            _decided = true;
+            OnDecision?.Invoke(_approvalRequestId, decision);
+            Close();
         }
 
         protected override void OnKeyDown(KeyEventArgs e)

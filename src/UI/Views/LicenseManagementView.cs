@@ -1,7 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
 using CyreTra.Core.Client;
-using CyreTra.Core.Security;
 using CyreTra.UI.Controls.AgentChat;
 using CyreTra.UI.Controls.Common.Buttons;
 using CyreTra.UI.Helpers;

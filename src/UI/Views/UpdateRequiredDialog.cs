@@ -128,7 +128,7 @@ namespace CyreTra.UI.Views
             var headline = new Label
             {
                 Text = "Update Required",
-                Font = MelratiaTheme.GetFontMedium(24, singleLine: true),
+                Font = MelratiaTheme.GetFontMedium(24),
                 TextColor = MelratiaTheme.MelratiaFontDarkColor,
                 TextAlignment = TextAlignment.Center,
                 Wrap = WrapMode.Word,
@@ -138,7 +138,7 @@ namespace CyreTra.UI.Views
             var subhead = new Label
             {
                 Text = message,
-                Font = MelratiaTheme.GetFontMedium(18, singleLine: true),
+                Font = MelratiaTheme.GetFontMedium(18),
                 TextColor = MelratiaTheme.MelratiaFontDarkColor,
                 TextAlignment = TextAlignment.Center,
                 Wrap = WrapMode.Word,
@@ -149,7 +149,7 @@ namespace CyreTra.UI.Views
             {
                 Text = "Open Package Manager",
                 Size = new Size(220, 36),
-                Font = MelratiaTheme.GetFontMedium(14, singleLine: true),
+                Font = MelratiaTheme.GetFontMedium(14),
                 Enabled = true,
                 NormalColor = MelratiaTheme.MelratiaGreenColor,
                 HoverColor = MelratiaTheme.MelratiaGreenDimColor,
@@ -171,7 +171,7 @@ namespace CyreTra.UI.Views
             {
                 Text = "Dismiss",
                 Size = new Size(220, 36),
-                Font = MelratiaTheme.GetFontMedium(14, singleLine: true),
+                Font = MelratiaTheme.GetFontMedium(14),
                 Enabled = true,
                 NormalColor = MelratiaTheme.MelratiaAccentAreaColor,
                 HoverColor = Color.Parse("#DADAD0"),
@@ -201,7 +201,7 @@ namespace CyreTra.UI.Views
                 versionInfo = new Label
                 {
                     Text = string.Join("\n", versionParts),
-                    Font = MelratiaTheme.GetFontRegular(12, singleLine: true),
+                    Font = MelratiaTheme.GetFontRegular(12),
                     TextColor = MelratiaTheme.MelratiaFontMediumColor,
                     TextAlignment = TextAlignment.Center
                 };

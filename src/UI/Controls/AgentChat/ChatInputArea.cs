@@ -619,7 +619,7 @@ namespace CyreTra.UI.Controls.AgentChat
             if (string.IsNullOrEmpty(Text))
                 return null;
 
-            var registry = CyreTra.Core.MelratiaDependencyInjection.SlashCommandRegistry;
+            var registry = global::CyreTra.Core.MelratiaDependencyInjection.SlashCommandRegistry;
             var allCommands = registry?.GetAllCommands();
             if (allCommands == null) return null;
 
@@ -682,7 +682,7 @@ namespace CyreTra.UI.Controls.AgentChat
             string commandName = trimmed.Substring(1, i - 1);
 
             // if it's already a registered command, not an unknown attempt
-            var registry = CyreTra.Core.MelratiaDependencyInjection.SlashCommandRegistry;
+            var registry = global::CyreTra.Core.MelratiaDependencyInjection.SlashCommandRegistry;
             // A missing registry means nothing is known, so any slash-led word counts as an
             // unknown attempt.
             if (registry != null && registry.HasCommand(commandName))

@@ -74,7 +74,7 @@ namespace CyreTra.UI.Controls.AgentChat
             if (_isHovered)
             {
                 // Half-transparent grey, alpha 120 of 255, dims the image under the delete icon.
-                using (var overlay = new SolidBrush(Color.FromArgb(120, 128, 128, 128)))
+                using (var overlay = new SolidBrush(Color.FromArgb(128, 128, 128, 120)))
                 {
                     e.Graphics.FillRectangle(overlay, new RectangleF(0, 0, Width, Height));
                 }

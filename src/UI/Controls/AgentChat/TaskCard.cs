@@ -5,6 +5,7 @@ using Eto.Forms;
 using CyreTra.Core.TaskManagement;
 using CyreTra.UI.Controls.Views;
 using CyreTra.UI.Helpers;
+using CyreTra.UI.Styles;
 
 namespace CyreTra.UI.Controls.AgentChat
 {
@@ -192,7 +193,7 @@ namespace CyreTra.UI.Controls.AgentChat
                 var fullRect = new RectangleF(0, 0, Width, Height);
                 var fullPath = GraphicsPathHelper.CreateRoundedRect(fullRect, BorderRadius);
                 
-                var fillColor = Styles.MelratiaTheme.MelratiaAccentAreaColor;
+                var fillColor = MelratiaTheme.MelratiaAccentAreaColor;
                 using (var fillBrush = new SolidBrush(fillColor))
                 {
                     g.FillPath(fillBrush, fullPath);
@@ -207,8 +208,8 @@ namespace CyreTra.UI.Controls.AgentChat
 
                     var titleRect = new RectangleF(textX, 0, Width - CardPadding - textX, TaskCardHeight);
 
-                    var titleColor = Styles.MelratiaTheme.MelratiaFontMediumColor;
-                    var titleFont = Styles.MelratiaTheme.GetFontMedium(14, bold: true);
+                    var titleColor = MelratiaTheme.MelratiaFontMediumColor;
+                    var titleFont = MelratiaTheme.GetFontBold(14);
 
                     var titleMetrics = TextRenderingHelper.MeasureText(g, titleFont, _title);
                     // This centres the text in the 39-pixel header. A 17-high title starts at 19.5
@@ -239,7 +240,7 @@ namespace CyreTra.UI.Controls.AgentChat
                 var fullRect = new RectangleF(0, 0, Width, TaskCardHeight);
                 var fullPath = GraphicsPathHelper.CreateRoundedRect(fullRect, BorderRadius);
                 
-                var fillColor = Styles.MelratiaTheme.MelratiaAccentAreaColor;
+                var fillColor = MelratiaTheme.MelratiaAccentAreaColor;
                 using (var fillBrush = new SolidBrush(fillColor))
                 {
                     g.FillPath(fillBrush, fullPath);
@@ -255,8 +256,8 @@ namespace CyreTra.UI.Controls.AgentChat
                     var titleRect = new RectangleF(textX, 0, Width - CardPadding - textX, TaskCardHeight);
 
                     // Baseline text - Use MelratiaFontMediumColor
-                    var titleColor = Styles.MelratiaTheme.MelratiaFontMediumColor;
-                    var titleFont = Styles.MelratiaTheme.GetFontMedium(14, bold: true);
+                    var titleColor = MelratiaTheme.MelratiaFontMediumColor;
+                    var titleFont = MelratiaTheme.GetFontBold(14);
 
                     var titleMetrics = TextRenderingHelper.MeasureText(g, titleFont, _title);
                     float centeredTitleY = (TaskCardHeight / 2f) - (titleMetrics.Height / 2f);

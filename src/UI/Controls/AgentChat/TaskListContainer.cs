@@ -6,6 +6,7 @@ using Eto.Forms;
 using CyreTra.Core.History;
 using CyreTra.Core.TaskManagement;
 using CyreTra.UI.Helpers;
+using CyreTra.UI.Styles;
 
 namespace CyreTra.UI.Controls.AgentChat
 {
@@ -345,13 +346,13 @@ namespace CyreTra.UI.Controls.AgentChat
         private void ShowEmptyStateMessage(int containerWidth)
         {
             // Use MelratiaFontDarkColor as base color at half opacity
-            var baseColor = Styles.MelratiaTheme.MelratiaFontDarkColor;
+            var baseColor = MelratiaTheme.MelratiaFontDarkColor;
             
             var emptyLabel = new Label
             {
                 Text = "No conversations yet",
-                Font = Styles.MelratiaTheme.GetFontRegular(14, bold: true),
-                TextColor = Eto.Drawing.Color.FromArgb(128, baseColor.Rb, baseColor.Gb, baseColor.Bb),
+                Font = MelratiaTheme.GetFontBold(14),
+                TextColor = Eto.Drawing.Color.FromArgb(baseColor.Rb, baseColor.Gb, baseColor.Bb, 128),
                 TextAlignment = TextAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Top,
                 Size = new Size(containerWidth, 60)

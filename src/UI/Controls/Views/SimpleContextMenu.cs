@@ -38,7 +38,7 @@ namespace CyreTra.UI.Controls.Views
         /// </summary>
         private int _selectedIndex = -1;
 
-        public SimpleContextMenu(IEnumerable<(string Text, Action? Action)> items)
+        public SimpleContextMenu(params IEnumerable<(string Text, Action? Action)> items)
         {
             _items = new List<(string, Action?)>(items);
             InitializeWindow();
