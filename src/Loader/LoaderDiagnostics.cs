@@ -15,7 +15,7 @@ namespace CyreTra.Loader
         private const long MaxLogBytes = 1024 * 1024;
         private static readonly object Sync = new object();
         private static readonly string LogPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             "CyreTra",
             "loader.log");
 

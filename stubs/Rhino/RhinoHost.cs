@@ -223,6 +223,7 @@ namespace Rhino.Host
                     }
                     unhandled.Clear();
                     lines.Clear();
+                    Monitor.PulseAll(gate);
                 }
                 started.Set();
             }
@@ -447,7 +448,7 @@ namespace Rhino.Host
                     RhinoApp.WriteLine(string.Format(Help, CommandNames()));
                     return true;
                 case "grasshopper":
-                    return RhinoApp.RunScript("_Grasshopper", false);
+                    return Report(RhinoApp.RunScript("_Grasshopper", false), "Grasshopper did not open.", "Grasshopper editor shown.");
                 case "open":
                     return OpenDocument(rest);
                 case "save":
@@ -494,10 +495,10 @@ namespace Rhino.Host
             return result == Result.Success;
         }
 
-        private static bool Report(bool done, string failure)
+        private static bool Report(bool done, string failure, string success = null)
         {
-            if (!done)
-                RhinoApp.WriteLine(failure);
+            if (!done || success != null)
+                RhinoApp.WriteLine(done ? success : failure);
             return done;
         }
 

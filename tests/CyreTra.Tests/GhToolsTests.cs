@@ -8,29 +8,18 @@ using Xunit;
 namespace CyreTra.Tests
 {
     /// <summary>
-    /// The agent tools through ToolExecutor.ProcessTool, JSON in and JSON out, as
-    /// CadToolDispatcher calls them, on the host stand-in's Grasshopper.
+    /// The agent tools through ToolExecutor.ProcessTool on the host's UI thread, JSON in and JSON
+    /// out, as CadToolDispatcher calls them, on the host stand-in's Grasshopper.
     /// </summary>
     public class GhToolsTests : IDisposable
     {
-        private readonly TestStorage _storage = new TestStorage();
-        private readonly ToolExecutor _executor = new ToolExecutor();
+        private readonly TestHost _test = new TestHost();
 
-        public GhToolsTests()
-        {
-            Grasshopper.Instances.Reset();
-            Rhino.RhinoDoc.Create(Path.Combine(_storage.Root, "model.3dm"));
-        }
-
-        public void Dispose()
-        {
-            Grasshopper.Instances.Reset();
-            Rhino.RhinoDoc.SetActiveDoc(null);
-            _storage.Dispose();
-        }
+        public void Dispose() => _test.Dispose();
 
         private JObject Run(string tool, object parameters)
-            => JObject.Parse(_executor.ProcessTool(new JObject { ["type"] = tool, ["params"] = JObject.FromObject(parameters) }, "agent"));
+            => JObject.Parse(_test.Host.OnUiThread(() => MelratiaDependencyInjection.ToolExecutor.ProcessTool(
+                new JObject { ["type"] = tool, ["params"] = JObject.FromObject(parameters) }, "agent")));
 
         private static object Port(string name) => new { PortName = name };
 
@@ -112,7 +101,7 @@ namespace CyreTra.Tests
             Assert.Equal(placementCode, (string)Run("find_gh_component", new { name = "Addition" })["placement_code"]);
 
             var home = Environment.GetEnvironmentVariable("HOME");
-            Environment.SetEnvironmentVariable("HOME", _storage.Root);
+            Environment.SetEnvironmentVariable("HOME", _test.Root);
             try
             {
                 Assert.Equal("success", (string)Run("get_gh_component_cataloge", new { })["status"]);
@@ -174,7 +163,7 @@ namespace CyreTra.Tests
             Assert.Equal("error", (string)Run("read_gh_node_output", new { node = "missing" })["status"]);
             Assert.Equal("PortIndexOutOfRange", (string)Run("set_gh_node_ports", new { node = script, operations = new object[] { new { action = "remove", side = "input", index = 9 } } })["error_type"]);
             Assert.Equal("DocumentNotFound", (string)Run("inspect_gh_node", new { node = script, document_id = Guid.NewGuid().ToString() })["error_type"]);
-            Assert.Equal("FileNotFound", (string)Run("open_gh_doc", new { file_path = Path.Combine(_storage.Root, "absent.gh") })["error_type"]);
+            Assert.Equal("FileNotFound", (string)Run("open_gh_doc", new { file_path = Path.Combine(_test.Root, "absent.gh") })["error_type"]);
             Assert.Contains("no native handler for data field(s): colour", (string)Run("update_gh_nodes", new { node = script, data = new { colour = "red" } })["message"]);
         }
     }

@@ -24,6 +24,9 @@ public static class DesktopInstallDetector
     public static bool TryGetInstallPath(out string? executablePath)
     {
         executablePath = null;
+        // The uninstall registry exists only on Windows: elsewhere no install is found.
+        if (!OperatingSystem.IsWindows())
+            return false;
 
         foreach (var hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
         {

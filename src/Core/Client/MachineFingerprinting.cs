@@ -30,7 +30,7 @@ namespace CyreTra.Core.Client
 
                 var hash = SHA256.HashData(Encoding.UTF8.GetBytes(machineId.Trim() + "|" + Environment.MachineName));
                 return new MachineFingerprintResult { Succeeded = true, Fingerprint = Convert.ToHexString(hash).ToLowerInvariant() };
-            }, ct);
+            });
         }
 
         private static string ReadMachineId()

@@ -28,21 +28,25 @@ namespace Rhino.PlugIns
         /// Default: the stand-in host's folder under the user's application-data folder.
         /// </summary>
         internal static string SettingsRoot { get; set; } = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Rhino stand-in", "8.0", "Plug-ins");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Rhino stand-in", "8.0", "Plug-ins");
 
         /// <summary>The plug-in's saved settings; null until the host has loaded the plug-in.</summary>
         public PersistentSettings Settings => _settings;
 
-        /// <summary>The plug-in's own settings folder (created when first asked for).</summary>
+        /// <summary>The host's settings folder, beside the plug-ins folder (created when first asked for).</summary>
         public string SettingsDirectory
         {
             get
             {
-                string dir = Path.Combine(SettingsRoot, Id == Guid.Empty ? Name : $"{Name} ({Id})", "settings");
+                string dir = Path.Combine(Path.GetDirectoryName(SettingsRoot.TrimEnd(Path.DirectorySeparatorChar)), "settings");
                 Directory.CreateDirectory(dir);
                 return dir;
             }
         }
+
+        /// <summary>The plug-in's saved settings file: Plug-ins/&lt;name&gt;/settings/settings-Scheme__Default.xml.</summary>
+        private string SettingsFile =>
+            Path.Combine(SettingsRoot, Id == Guid.Empty ? Name : $"{Name} ({Id})", "settings", SettingsFileName);
 
         /// <summary>The plug-in assembly's name.</summary>
         internal string Name => GetType().Assembly.GetName().Name;
@@ -91,7 +95,7 @@ namespace Rhino.PlugIns
                 throw new InvalidOperationException($"{assembly.GetName().Name} declares {types.Count} plug-in classes; exactly one is needed.");
 
             var plugIn = (PlugIn)Activator.CreateInstance(types[0], nonPublic: true);
-            plugIn._settings = PersistentSettings.Load(Path.Combine(plugIn.SettingsDirectory, SettingsFileName));
+            plugIn._settings = PersistentSettings.Load(plugIn.SettingsFile);
             plugIn._commands = Command.CreateAll(assembly, plugIn);
 
             errorMessage = string.Empty;
@@ -128,7 +132,7 @@ namespace Rhino.PlugIns
             }
             finally
             {
-                _settings?.Save(Path.Combine(SettingsDirectory, SettingsFileName));
+                _settings?.Save(SettingsFile);
                 Command.RemoveAll(this);
             }
         }
