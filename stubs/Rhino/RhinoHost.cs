@@ -197,6 +197,8 @@ namespace Rhino.Host
                 string documentLine = OpenStartDocument();
                 if (documentLine == null)
                     return 1;
+                // Grasshopper is installed in this host: its kernel loads with the host, its editor on _Grasshopper.
+                Grasshopper.Instances.LoadFromHost();
                 app = new Application(new HeadlessPlatform());
                 GetBaseClass.ReadLine = ReadPromptAnswer;
                 RhinoApp.ScriptRunner = RunScript;

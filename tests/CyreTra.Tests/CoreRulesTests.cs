@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using CyreTra.Core;
 using CyreTra.Core.Adapter;
 using CyreTra.Core.Config;
@@ -27,6 +30,31 @@ namespace CyreTra.Tests
                 new JObject { ["type"] = "capture_rhino_viewport", ["params"] = new JObject() }, "agent"));
             Assert.Equal("error", (string)unknown["status"]);
             Assert.Contains("Unknown tool 'capture_rhino_viewport'", (string)unknown["message"]);
+        }
+
+        [Fact]
+        public async Task ToolCommandQueue_RefusesDuplicateIdsAndAFullQueue_AndSkipsCancelledCommands()
+        {
+            var release = new TaskCompletionSource<bool>();
+            var ran = new ConcurrentQueue<string>();
+            var refused = new ConcurrentQueue<string>();
+            var queue = new ToolCommandQueue(1,
+                async item => { ran.Enqueue(item.Id); await release.Task; },
+                (id, tool, reason) => { refused.Enqueue(id + ": " + reason); return Task.CompletedTask; });
+            var worker = queue.Start(CancellationToken.None);
+
+            Assert.True(queue.TryAccept("1", "get_gh_doc_info", null, CancellationToken.None));
+            Assert.True(SpinWait.SpinUntil(() => ran.Count == 1, 5000));
+            Assert.False(queue.TryAccept("1", "get_gh_doc_info", null, CancellationToken.None));
+            Assert.True(queue.TryAccept("2", "get_gh_doc_info", null, CancellationToken.None));
+            Assert.False(queue.TryAccept("3", "get_gh_doc_info", null, CancellationToken.None));
+            queue.Cancel("2");
+            release.SetResult(true);
+            queue.CompleteAdding();
+            await worker;
+
+            Assert.Equal(new[] { "1" }, ran);
+            Assert.Equal(new[] { "3: plugin command queue is full" }, refused);
         }
 
         [Fact]
