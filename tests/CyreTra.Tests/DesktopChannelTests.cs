@@ -51,7 +51,7 @@ namespace CyreTra.Tests
         private async Task StartBothAsync()
         {
             _desktop = StartDesktop();
-            _test = new TestHost();
+            _test = new TestHost(_dataHome);
             foreach (var type in new[] { "is_file_open", "register", "document_presence" })
                 await _desktop.WaitForFrameAsync(type, Wait);
         }
@@ -132,7 +132,7 @@ namespace CyreTra.Tests
         {
             var token = PipeProof.NewToken();
             _desktop = StartDesktop(token, advertisedToken: PipeProof.NewToken());
-            _test = new TestHost();
+            _test = new TestHost(_dataHome);
 
             await _desktop.WaitForFrameAsync("is_file_open", Wait);
             Assert.True(TestHost.WaitFor(() => Connection.Status == ConnectionStatus.Failed));

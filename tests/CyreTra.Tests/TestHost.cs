@@ -6,16 +6,20 @@ using Rhino.Host;
 namespace CyreTra.Tests
 {
     /// <summary>
-    /// The host stand-in with the plug-in loaded on a saved document, its storage and settings in
-    /// a temporary folder, and its command-line output captured.
+    /// The host stand-in with the plug-in loaded on a saved document, its storage, settings and
+    /// data folder (where Desktop's discovery file is looked for) in a temporary folder, and its
+    /// command-line output captured.
     /// </summary>
     public sealed class TestHost : IDisposable
     {
         private readonly TestStorage _storage = new TestStorage();
         private readonly StringWriter _output = new StringWriter();
+        private readonly string _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-        public TestHost()
+        /// <param name="dataHome">The data folder; by default the temporary folder itself.</param>
+        public TestHost(string dataHome = null)
         {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome ?? _storage.Root);
             Grasshopper.Instances.Reset();
             Rhino.PlugIns.PlugIn.SettingsRoot = Path.Combine(_storage.Root, "Rhino", "8.0", "Plug-ins");
             DocumentPath = Path.Combine(_storage.Root, "model.3dm");
@@ -40,6 +44,7 @@ namespace CyreTra.Tests
             Host.Exit();
             Grasshopper.Instances.Reset();
             Rhino.RhinoDoc.SetActiveDoc(null);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
             _storage.Dispose();
         }
     }
