@@ -6,48 +6,45 @@ using Rhino.Geometry;
 
 namespace Grasshopper.Kernel.Components
 {
-    /// <summary>Result = A + B.</summary>
-    internal sealed class AdditionComponent : GH_Component
+    /// <summary>Result = A (operator) B, on numbers.</summary>
+    internal abstract class BinaryNumberComponent : GH_Component
     {
-        internal static readonly Guid TypeId = new Guid("a7d4c2e9-6b31-4f8a-8c05-3e9f1b7d2a64");
+        private readonly Func<double, double, double> _operation;
 
-        public AdditionComponent()
-            : base("Addition", "A+B", "Mathematical addition", "Maths", "Operators")
+        protected BinaryNumberComponent(string name, string nickname, string description, Func<double, double, double> operation)
+            : base(name, nickname, description, "Maths", "Operators")
         {
+            _operation = operation;
             Params.RegisterInputParam(new Param_Number { Name = "A", NickName = "A" });
             Params.RegisterInputParam(new Param_Number { Name = "B", NickName = "B" });
             Params.RegisterOutputParam(new Param_Number { Name = "Result", NickName = "R" });
         }
 
-        public override Guid ComponentGuid => TypeId;
-
         private protected override IGH_Goo[] SolveItem(IGH_Goo[] inputs)
         {
             if (!TryGetNumber(inputs[0], 0, out double a) || !TryGetNumber(inputs[1], 1, out double b)) return null;
-            return new IGH_Goo[] { new GH_Number(a + b) };
+            return new IGH_Goo[] { new GH_Number(_operation(a, b)) };
         }
     }
 
+    /// <summary>Result = A + B.</summary>
+    internal sealed class AdditionComponent : BinaryNumberComponent
+    {
+        internal static readonly Guid TypeId = new Guid("a7d4c2e9-6b31-4f8a-8c05-3e9f1b7d2a64");
+
+        public AdditionComponent() : base("Addition", "A+B", "Mathematical addition", (a, b) => a + b) { }
+
+        public override Guid ComponentGuid => TypeId;
+    }
+
     /// <summary>Result = A × B.</summary>
-    internal sealed class MultiplicationComponent : GH_Component
+    internal sealed class MultiplicationComponent : BinaryNumberComponent
     {
         internal static readonly Guid TypeId = new Guid("4b8e1f36-d2a7-4c59-b0e4-7a6c3d9f1e82");
 
-        public MultiplicationComponent()
-            : base("Multiplication", "A×B", "Mathematical multiplication", "Maths", "Operators")
-        {
-            Params.RegisterInputParam(new Param_Number { Name = "A", NickName = "A" });
-            Params.RegisterInputParam(new Param_Number { Name = "B", NickName = "B" });
-            Params.RegisterOutputParam(new Param_Number { Name = "Result", NickName = "R" });
-        }
+        public MultiplicationComponent() : base("Multiplication", "A×B", "Mathematical multiplication", (a, b) => a * b) { }
 
         public override Guid ComponentGuid => TypeId;
-
-        private protected override IGH_Goo[] SolveItem(IGH_Goo[] inputs)
-        {
-            if (!TryGetNumber(inputs[0], 0, out double a) || !TryGetNumber(inputs[1], 1, out double b)) return null;
-            return new IGH_Goo[] { new GH_Number(a * b) };
-        }
     }
 
     /// <summary>Point = (X, Y, Z); each coordinate is 0 unless given.</summary>
