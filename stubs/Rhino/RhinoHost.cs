@@ -32,8 +32,8 @@ namespace Rhino.Host
         public const string PlugInDisplayName = "Melratia";
 
         private const string Help =
-            "Lines: a command name ({0}); _Grasshopper, _Open <path>, _Save, _SaveAs <path>, _Point x,y,z, _SelAll, _SelNone; " +
-            "click <text>, type <text>, key <keys>, close [<title>]; exit.";
+            "Lines: a command name ({0}); _Grasshopper, _PackageManager, _Open <path>, _Save, _SaveAs <path>, _Point x,y,z, _SelAll, _SelNone; " +
+            "click <text>, type <text>, key <keys>, show [<title>], close [<title>]; exit.";
 
         private sealed class Line
         {
@@ -451,6 +451,9 @@ namespace Rhino.Host
                     return true;
                 case "grasshopper":
                     return Report(RhinoApp.RunScript("_Grasshopper", false), "Grasshopper did not open.", "Grasshopper editor shown.");
+                case "packagemanager":
+                    RhinoApp.WriteLine("Package Manager opened (host stand-in: it lists no packages).");
+                    return true;
                 case "open":
                     return OpenDocument(rest);
                 case "save":
@@ -471,6 +474,8 @@ namespace Rhino.Host
                     return Report(HeadlessDesktop.Type(rest), "No text box to type into.");
                 case "key":
                     return Report(HeadlessDesktop.Key(rest), $"Cannot press \"{rest}\".");
+                case "show":
+                    return Report(HeadlessDesktop.Show(rest), rest.Length == 0 ? "No window is open." : $"No window \"{rest}\".");
                 case "close":
                     return Report(HeadlessDesktop.Close(rest), rest.Length == 0 ? "No window closed." : $"No window \"{rest}\" closed.");
             }

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using Eto.Forms;
@@ -176,7 +177,11 @@ namespace Eto.Headless
         {
             var args = new CancelEventArgs();
             Events.OnTerminating(Widget, args);
-            if (!args.Cancel) UiQueue.RequestStop();
+            if (args.Cancel) return;
+            // Quitting closes the windows still open, as a desktop platform does.
+            foreach (var window in HeadlessDesktop.Windows.Reverse())
+                HeadlessDesktop.Guard(window.Close);
+            UiQueue.RequestStop();
         }
 
         public void Open(string url) { }

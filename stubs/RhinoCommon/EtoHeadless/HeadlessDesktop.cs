@@ -79,12 +79,19 @@ namespace Eto.Headless
             return true;
         }
 
+        /// <summary>Prints the window with that title (or type name), or the most recent one, as it is now.</summary>
+        internal static bool Show(string title)
+        {
+            var window = Find(title);
+            if (window == null) return false;
+            Print(window);
+            return true;
+        }
+
         /// <summary>Closes the window with that title (or type name), or the most recent one when the title is empty: Closing, then Closed unless cancelled.</summary>
         internal static bool Close(string title)
         {
-            var window = string.IsNullOrWhiteSpace(title)
-                ? MostRecentFirst().FirstOrDefault()
-                : MostRecentFirst().FirstOrDefault(w => Same(w.Title, title) || Same(w.GetType().Name, title) || Same(TitleOf(w), title));
+            var window = Find(title);
             if (window == null) return false;
             window.Close();
             return (window.Handler as FormHandler)?.IsClosed ?? !Windows.Contains(window);
@@ -337,6 +344,10 @@ namespace Eto.Headless
                 if (!c.Enabled) return false;
             return true;
         }
+
+        private static Window Find(string title) => string.IsNullOrWhiteSpace(title)
+            ? MostRecentFirst().FirstOrDefault()
+            : MostRecentFirst().FirstOrDefault(w => Same(w.Title, title) || Same(w.GetType().Name, title) || Same(TitleOf(w), title));
 
         private static Window[] MostRecentFirst()
         {
