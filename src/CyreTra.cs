@@ -10,6 +10,8 @@ using CyreTra.Core.Connection;
 using CyreTra.Core.Client;
 using CyreTra.Core.Events;
 using CyreTra.Core.Logging;
+using CyreTra.UI.Controls;
+using CyreTra.UI.Views;
 
 namespace CyreTra
 {
@@ -45,6 +47,8 @@ namespace CyreTra
             AppSettings = MelratiaDependencyInjection.Settings;
             RhinoEventManager.Instance.Enable(true);
             RhinoEventManager.Instance.ActiveDocumentChanged += OnActiveDocumentChanged;
+            RhinoEventManager.Instance.DocumentOpened += OnDocumentOpened;
+            ConnectionManager.StatusChanged += OnConnectionStatusChanged;
 
             var path = RhinoDoc.ActiveDoc?.Path;
             if (AppSettings.UseDesktopChannel && !string.IsNullOrEmpty(path))
@@ -59,6 +63,7 @@ namespace CyreTra
 
         protected override void OnShutdown()
         {
+            AgentFloatingButton.ForceClose();
             try
             {
                 _hostControl?.StopAsync().GetAwaiter().GetResult();
@@ -71,6 +76,8 @@ namespace CyreTra
                 Logger.Error("Error stopping Melratia connections: " + ex.Message);
             }
 
+            ConnectionManager.StatusChanged -= OnConnectionStatusChanged;
+            RhinoEventManager.Instance.DocumentOpened -= OnDocumentOpened;
             RhinoEventManager.Instance.ActiveDocumentChanged -= OnActiveDocumentChanged;
             RhinoEventManager.Instance.Enable(false);
             MelratiaDependencyInjection.Dispose();
@@ -94,6 +101,39 @@ namespace CyreTra
                 _ = ConnectionManager?.StopConnectionAsync(false, false);
             else if (!string.Equals(FileIntegrityManager.NormalizeFilePath(current), FileIntegrityManager.NormalizeFilePath(e.FilePath), StringComparison.OrdinalIgnoreCase))
                 _ = StartDesktopConnectionAsync(e.FilePath, false);
+        }
+
+        /// <summary>AutoStart: once the active connection is up, the floating button shows.</summary>
+        private void OnConnectionStatusChanged(object sender, ConnectionStatusChangedEventArgs e)
+        {
+            if (e.Status == ConnectionStatus.Connected && AppSettings?.AutoStart == true)
+                AgentFloatingButton.ShowButton();
+        }
+
+        /// <summary>
+        /// Desktop's hand-off note for the document that opened: a note for another account than
+        /// the signed-in one gets its notice.
+        /// </summary>
+        private async void OnDocumentOpened(object sender, DocumentEventArgs e)
+        {
+            try
+            {
+                var path = e.Document?.Path;
+                if (string.IsNullOrEmpty(path))
+                    return;
+                var intent = await OpenIntentReader.TryConsumeMatchingAsync(FileIntegrityManager.GetExistingDocumentGUID(e.Document), path);
+                if (intent == null)
+                    return;
+                var account = await MelratiaDependencyInjection.AccountManager.GetStoredAccountAsync();
+                if (!string.Equals(intent.UserId, account?.UserId, StringComparison.Ordinal))
+                    _ = OpenIntentNoticeDialog.ShowDifferentUser();
+                else
+                    Logger.Info("Desktop hand-off note matches the opened document and the signed-in account.");
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Error reading the Desktop hand-off note: " + ex.Message);
+            }
         }
 
         /// <summary>

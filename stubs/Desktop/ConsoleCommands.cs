@@ -1,5 +1,6 @@
 // Stand-in for the Melratia Desktop app: the lines a user types at its console.
 using System;
+using System.IO;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -14,6 +15,7 @@ namespace MelratiaDesktop
             "  cancel <id>            cancel a command\n" +
             "  render_context         ask for the active viewport and display mode\n" +
             "  open <path>            host_command open_resource_v1 on the host-control connection\n" +
+            "  intent <path> <user>   write the hand-off note for that document and user id\n" +
             "  help                   this list\n" +
             "  quit                   remove the discovery file and exit";
 
@@ -47,6 +49,11 @@ namespace MelratiaDesktop
                         if (rest.Length == 0) { server.Print("usage: open <path>"); break; }
                         Watch(server, server.OpenResourceAsync(rest));
                         break;
+                    case "intent":
+                        int split = rest.LastIndexOfAny(new[] { ' ', '\t' });
+                        if (split < 0) { server.Print("usage: intent <path> <user id>"); break; }
+                        server.Print("hand-off note written: " + server.WriteOpenIntent(rest.Substring(0, split).Trim().Trim('"'), rest.Substring(split + 1)));
+                        break;
                     default:
                         JObject parameters = rest.Length == 0 ? new JObject() : JObject.Parse(rest);
                         Watch(server, server.SendCommandAsync(word, parameters));
@@ -57,7 +64,7 @@ namespace MelratiaDesktop
             {
                 server.Print("params are not a JSON object: " + ex.Message);
             }
-            catch (InvalidOperationException ex)
+            catch (Exception ex) when (ex is InvalidOperationException || ex is IOException)
             {
                 server.Print(ex.Message);
             }

@@ -111,6 +111,33 @@ namespace MelratiaDesktop
 
         public void Dispose() => Stop();
 
+        /// <summary>
+        /// Writes the hand-off note that Desktop leaves before it asks the host to open a document:
+        /// rhino-open-intent.json beside the discovery file, for the GUID stored in that document,
+        /// its bound session (or a new one), the user and an account of that user. Returns the note's path.
+        /// </summary>
+        public string WriteOpenIntent(string documentPath, string userId, DateTimeOffset? createdAt = null)
+        {
+            string fullPath = Path.GetFullPath(documentPath);
+            var strings = JObject.Parse(File.ReadAllText(fullPath))["strings"] as JObject;
+            string docGuid = (string)strings?["melratia_docGUID"];
+            if (string.IsNullOrEmpty(docGuid))
+                throw new InvalidOperationException($"{fullPath} holds no document GUID: connect it to Desktop and save it first");
+            string note = Path.Combine(Path.GetDirectoryName(DiscoveryFilePath ?? DiscoveryFile.DefaultPath), "rhino-open-intent.json");
+            var intent = new JObject
+            {
+                ["version"] = 1,
+                ["document_guid"] = docGuid,
+                ["file_path"] = fullPath,
+                ["session_id"] = SessionFor(fullPath)?.SessionId ?? Guid.NewGuid().ToString(),
+                ["account_id"] = "personal-" + userId,
+                ["user_id"] = userId,
+                ["created_at"] = (createdAt ?? DateTimeOffset.UtcNow).ToString("o"),
+            };
+            File.WriteAllText(note, intent.ToString(Formatting.Indented));
+            return note;
+        }
+
         public string NewId(string prefix = "cmd") => prefix + "-" + Interlocked.Increment(ref _nextId);
 
         /// <summary>Sends a <c>command</c> to the adapter connection; completes with its <c>response</c> frame.</summary>

@@ -33,7 +33,7 @@ namespace Rhino.Host
 
         private const string Help =
             "Lines: a command name ({0}); _Grasshopper, _PackageManager, _Open <path>, _Save, _SaveAs <path>, _Point x,y,z, _SelAll, _SelNone; " +
-            "click <text>, type <text>, key <keys>, show [<title>], close [<title>]; exit.";
+            "click <text>, rightclick <text>, type <text>, key <keys>, show [<title>], close [<title>]; exit.";
 
         private sealed class Line
         {
@@ -470,6 +470,8 @@ namespace Rhino.Host
                     return true;
                 case "click":
                     return Report(HeadlessDesktop.Click(rest), $"Nothing to click: \"{rest}\".");
+                case "rightclick":
+                    return Report(HeadlessDesktop.Click(rest, Eto.Forms.MouseButtons.Alternate), $"Nothing to right-click: \"{rest}\".");
                 case "type":
                     return Report(HeadlessDesktop.Type(rest), "No text box to type into.");
                 case "key":

@@ -51,10 +51,12 @@ namespace CyreTra.Tests
         private static void StoreEarlierLicense() =>
             CrossPlatformStorage.StoreDataAsync("license", new StoredLicenseInfo { LicenseId = "lic-1", LicenseKey = LicenseKey, Tier = "beta" }).GetAwaiter().GetResult();
 
-        private LicenseManagementViewModel OpenAccountWindow()
+        private LicenseManagementViewModel OpenAccountWindow() => OpenAccountWindow(_test);
+
+        internal static LicenseManagementViewModel OpenAccountWindow(TestHost test)
         {
-            _test.Host.Submit("MelratiaAccount");
-            var view = _test.Host.OnUiThread(() => HeadlessDesktop.Windows.OfType<LicenseManagementView>().Single());
+            test.Host.Submit("MelratiaAccount");
+            var view = test.Host.OnUiThread(() => HeadlessDesktop.Windows.OfType<LicenseManagementView>().Single());
             return (LicenseManagementViewModel)typeof(LicenseManagementView)
                 .GetField("_viewModel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
         }
@@ -62,23 +64,28 @@ namespace CyreTra.Tests
         private string AccountWindowText() =>
             _test.Host.OnUiThread(() => HeadlessDesktop.Describe(HeadlessDesktop.Windows.OfType<LicenseManagementView>().Single()));
 
+        private Match WaitForBrowserUrl() => WaitForBrowserUrl(_test);
+
         /// <summary>The address the plug-in failed to open in a browser, from its log on the command line.</summary>
-        private Match WaitForBrowserUrl()
+        private static Match WaitForBrowserUrl(TestHost test)
         {
-            Assert.True(TestHost.WaitFor(() => BrowserUrl.IsMatch(_test.Output)));
-            return BrowserUrl.Matches(_test.Output).Last();
+            Assert.True(TestHost.WaitFor(() => BrowserUrl.IsMatch(test.Output)));
+            return BrowserUrl.Matches(test.Output).Last();
         }
 
         private void Click(string text) => Assert.True(_test.Host.Submit("click " + text));
 
-        private void SignIn()
+        private void SignIn() => SignIn(_test, _browser);
+
+        /// <summary>Signs in from MelratiaAccount, opening the logged address as a browser would.</summary>
+        internal static void SignIn(TestHost test, HttpClient browser)
         {
-            var vm = OpenAccountWindow();
+            var vm = OpenAccountWindow(test);
             Assert.True(TestHost.WaitFor(() => vm.CurrentState == LicenseManagementState.WelcomeSignIn));
-            Click("Sign In");
-            var page = _browser.GetAsync(WaitForBrowserUrl().Value).GetAwaiter().GetResult();
+            Assert.True(test.Host.Submit("click Sign In"));
+            var page = browser.GetAsync(WaitForBrowserUrl(test).Value).GetAwaiter().GetResult();
             Assert.True(page.IsSuccessStatusCode);
-            Assert.True(TestHost.WaitFor(() => _test.Output.Contains("label: Separate chats per account")));
+            Assert.True(TestHost.WaitFor(() => test.Output.Contains("label: Separate chats per account")));
         }
 
         [Fact]

@@ -25,18 +25,25 @@ namespace Eto.Headless
 
         internal static Window ActiveWindow { get; private set; }
 
-        /// <summary>Clicks the first visible, enabled control (most recent window first) whose text is <paramref name="text"/>.</summary>
-        internal static bool Click(string text)
+        /// <summary>
+        /// Clicks the first visible, enabled control (most recent window first) whose text is <paramref name="text"/>,
+        /// else the middle of the window with that title; <paramref name="buttons"/> Alternate is a right-click.
+        /// </summary>
+        internal static bool Click(string text, MouseButtons buttons = MouseButtons.Primary)
         {
             if (string.IsNullOrWhiteSpace(text)) return false;
             foreach (var window in MostRecentFirst())
             {
                 var item = Items(window).FirstOrDefault(i => i.Clickable && Same(i.Text, text) && IsEnabled(i.Control));
                 if (item == null) continue;
-                ClickItem(window, item);
+                ClickItem(window, item, buttons);
                 return true;
             }
-            return false;
+            var titled = Find(text);
+            if (titled?.Content == null || !IsEnabled(titled.Content)) return false;
+            ActivateByUser(titled);
+            Press(titled.Content, new PointF(titled.Content.Width / 2f, titled.Content.Height / 2f), buttons);
+            return true;
         }
 
         /// <summary>Sets the text of the focused text box, else of the first visible one in the most recent window; raises TextChanged.</summary>
@@ -283,10 +290,10 @@ namespace Eto.Headless
                 items.Add(new Item { Kind = kind, Text = text, Display = OneLine(text), Control = control });
         }
 
-        private static void ClickItem(Window window, Item item)
+        private static void ClickItem(Window window, Item item, MouseButtons buttons)
         {
             ActivateByUser(window);
-            switch (item.Control)
+            switch (buttons == MouseButtons.Primary ? item.Control : null)
             {
                 case LinkButton link:
                     ((LinkButton.ICallback)((ICallbackSource)link).Callback).OnClick(link, EventArgs.Empty);
@@ -296,13 +303,13 @@ namespace Eto.Headless
                     break;
                 default:
                     var control = item.Control;
-                    Press(control, item.Point ?? new PointF(control.Width / 2f, control.Height / 2f));
+                    Press(control, item.Point ?? new PointF(control.Width / 2f, control.Height / 2f), buttons);
                     break;
             }
         }
 
-        /// <summary>MouseEnter, MouseMove, then a primary MouseDown and MouseUp at the point; Mouse reports the press meanwhile.</summary>
-        private static void Press(Control control, PointF point)
+        /// <summary>MouseEnter, MouseMove, then a MouseDown and MouseUp of the buttons at the point; Mouse reports the press meanwhile.</summary>
+        private static void Press(Control control, PointF point, MouseButtons buttons)
         {
             var events = Events(control);
             MouseHandler.CurrentPosition = control.PointToScreen(point);
@@ -312,11 +319,11 @@ namespace Eto.Headless
                 if (control.IsDisposed) return;
                 events.OnMouseMove(control, Mouse(MouseButtons.None, point));
                 if (control.IsDisposed) return;
-                MouseHandler.CurrentButtons = MouseButtons.Primary;
-                events.OnMouseDown(control, Mouse(MouseButtons.Primary, point));
+                MouseHandler.CurrentButtons = buttons;
+                events.OnMouseDown(control, Mouse(buttons, point));
                 MouseHandler.CurrentButtons = MouseButtons.None;
                 if (control.IsDisposed) return;
-                events.OnMouseUp(control, Mouse(MouseButtons.Primary, point));
+                events.OnMouseUp(control, Mouse(buttons, point));
             }
             finally
             {

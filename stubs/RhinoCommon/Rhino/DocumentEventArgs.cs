@@ -11,7 +11,7 @@ namespace Rhino
             DocumentSerialNumber = document?.RuntimeSerialNumber ?? 0;
         }
 
-        internal RhinoDoc Document { get; }
+        public RhinoDoc Document { get; }
 
         internal uint DocumentSerialNumber { get; }
     }
