@@ -9,6 +9,7 @@ using CyreTra.Core.Config;
 using CyreTra.Core.Connection;
 using CyreTra.Core.Client;
 using CyreTra.Core.Events;
+using CyreTra.Core.History;
 using CyreTra.Core.Logging;
 using CyreTra.UI.Controls;
 using CyreTra.UI.Views;
@@ -46,13 +47,15 @@ namespace CyreTra
             MelratiaDependencyInjection.Initialize(this);
             AppSettings = MelratiaDependencyInjection.Settings;
             RhinoEventManager.Instance.Enable(true);
+            CommandHistoryStore.Instance.StartNewSession();
+            _ = MelratiaDependencyInjection.TaskHistoryManager.LoadAsync();
             RhinoEventManager.Instance.ActiveDocumentChanged += OnActiveDocumentChanged;
             RhinoEventManager.Instance.DocumentOpened += OnDocumentOpened;
             ConnectionManager.StatusChanged += OnConnectionStatusChanged;
 
             var path = RhinoDoc.ActiveDoc?.Path;
-            if (AppSettings.UseDesktopChannel && !string.IsNullOrEmpty(path))
-                _ = StartDesktopConnectionAsync(path, false);
+            if (!string.IsNullOrEmpty(path))
+                _ = ConnectAtLoadAsync(path);
 
             _hostControl = new HostControlClient();
             _hostControl.Start();
@@ -66,10 +69,12 @@ namespace CyreTra
             AgentFloatingButton.ForceClose();
             try
             {
+                // Off the UI thread: what these await must not wait for the UI thread blocked here.
+                Task.Run(() => CommandHistoryStore.Instance.SaveAsync()).GetAwaiter().GetResult();
                 _hostControl?.StopAsync().GetAwaiter().GetResult();
                 _hostControl?.Dispose();
                 _hostControl = null;
-                ConnectionManager?.StopConnectionAsync(false, false).GetAwaiter().GetResult();
+                Task.Run(() => ConnectionManager?.StopConnectionAsync(false, false) ?? Task.CompletedTask).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -101,6 +106,16 @@ namespace CyreTra
                 _ = ConnectionManager?.StopConnectionAsync(false, false);
             else if (!string.Equals(FileIntegrityManager.NormalizeFilePath(current), FileIntegrityManager.NormalizeFilePath(e.FilePath), StringComparison.OrdinalIgnoreCase))
                 _ = StartDesktopConnectionAsync(e.FilePath, false);
+        }
+
+        /// <summary>
+        /// The saved document at load gets the Desktop channel, or, with the Desktop channel off,
+        /// the backend session of the signed-in account.
+        /// </summary>
+        private async Task ConnectAtLoadAsync(string path)
+        {
+            if (AppSettings.UseDesktopChannel || await MelratiaDependencyInjection.AccountManager.IsTokenAuthedAsync())
+                await StartDesktopConnectionAsync(path, false);
         }
 
         /// <summary>AutoStart: once the active connection is up, the floating button shows.</summary>

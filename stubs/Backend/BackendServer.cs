@@ -1,8 +1,9 @@
-// Stand-in for the Melratia backend server and its web app: the API the plug-in calls, and the part of the web app's sign-in page that hands a one-time code back to it. Accounts, codes and tokens live in memory.
+// Stand-in for the Melratia backend server and its web app: the API the plug-in calls, and the part of the web app's sign-in page that hands a one-time code back to it. Accounts and codes live in memory; plug-in tokens are signed, so they stay valid when the stand-in restarts.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
@@ -26,6 +27,12 @@ namespace MelratiaBackend
 
         /// <summary>How many machines one account may sign in from.</summary>
         public int MachineLimit { get; set; } = 3;
+
+        /// <summary>The pause between two chunks of a streamed answer.</summary>
+        public int ReplyDelayMs { get; set; } = 150;
+
+        /// <summary>How long the agent waits for the plug-in's approval of a tool.</summary>
+        public TimeSpan ApprovalTimeout { get; set; } = TimeSpan.FromSeconds(60);
     }
 
     /// <summary>
@@ -35,9 +42,10 @@ namespace MelratiaBackend
     public sealed partial class BackendServer : IDisposable
     {
         private const string DefaultEmail = "user@melratia.localhost";
+        private static readonly byte[] TokenKey = Encoding.UTF8.GetBytes("melratia-backend-stand-in");
         private const string RefusedLicenseMessage = "This license has expired. Sign in with a Melratia account to keep using Melratia.";
 
-        private sealed class Account
+        internal sealed class Account
         {
             public string UserId;
             public string Email;
@@ -49,7 +57,6 @@ namespace MelratiaBackend
         private readonly object _lock = new object();
         private readonly Dictionary<string, Account> _accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, Account> _codes = new Dictionary<string, Account>();
-        private readonly Dictionary<string, Account> _tokens = new Dictionary<string, Account>();
         private readonly HashSet<string> _claimable = new HashSet<string>();
         private WebApplication _api;
         private WebApplication _web;
@@ -152,6 +159,7 @@ namespace MelratiaBackend
             app.MapPost("/auth/plugin/exchange", async context => await Exchange(await ReadBody(context)).ExecuteAsync(context));
             app.MapPost("/api/v1/licenses/validate", async context => await ValidateLicense(await ReadBody(context)).ExecuteAsync(context));
             app.MapPost("/auth/web/claim-link", async context => await ClaimLink(await ReadBody(context)).ExecuteAsync(context));
+            MapSessions(app);
         }
 
         /// <summary>A fresh one-time code, once, gives the plug-in token of the account that signed in.</summary>
@@ -168,8 +176,7 @@ namespace MelratiaBackend
                 if (!account.Machines.Contains(fingerprint) && account.Machines.Count >= _options.MachineLimit)
                     return Error(StatusCodes.Status403Forbidden, "machine_limit_reached");
                 account.Machines.Add(fingerprint);
-                string token = NewSecret("mpt_");
-                _tokens[token] = account;
+                string token = IssueToken(account);
                 // Billing is not rebuilt: every account is on no plan, not granted.
                 return Results.Json(new JsonObject
                 {
@@ -237,9 +244,32 @@ namespace MelratiaBackend
 
         // ---- helpers ----
 
+        /// <summary>A plug-in token: the account's id and email, signed by this server.</summary>
+        private static string IssueToken(Account account)
+        {
+            string payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(account.UserId + "\n" + account.Email)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            return "mpt_" + payload + "." + Sign(payload);
+        }
+
+        private static string Sign(string payload) => Convert.ToHexString(HMACSHA256.HashData(TokenKey, Encoding.UTF8.GetBytes(payload))).ToLowerInvariant();
+
+        /// <summary>The account of a token this server issued, else null.</summary>
         private Account AccountForToken(string token)
         {
-            lock (_lock) return _tokens.TryGetValue(token, out var account) ? account : null;
+            int dot = token?.LastIndexOf('.') ?? -1;
+            if (token == null || !token.StartsWith("mpt_", StringComparison.Ordinal) || dot < 4)
+                return null;
+            string payload = token.Substring(4, dot - 4);
+            if (!string.Equals(Sign(payload), token.Substring(dot + 1), StringComparison.Ordinal))
+                return null;
+            string padded = payload.Replace('-', '+').Replace('_', '/').PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+            string[] parts = Encoding.UTF8.GetString(Convert.FromBase64String(padded)).Split('\n');
+            lock (_lock)
+            {
+                if (!_accounts.TryGetValue(parts[1], out var account))
+                    _accounts[parts[1]] = account = new Account { UserId = parts[0], Email = parts[1] };
+                return account;
+            }
         }
 
         private static IResult Error(int status, string error) => Results.Json(new JsonObject { ["error"] = error }, statusCode: status);

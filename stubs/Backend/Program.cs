@@ -6,7 +6,7 @@ namespace MelratiaBackend
     public static class Program
     {
         private const string Usage =
-            "usage: MelratiaBackend [--min-plugin-version <version>] [--machine-limit <n>]";
+            "usage: MelratiaBackend [--min-plugin-version <version>] [--machine-limit <n>] [--reply-delay-ms <n>] [--approval-timeout-s <n>]";
 
         public static int Main(string[] args)
         {
@@ -25,6 +25,16 @@ namespace MelratiaBackend
                     case "--machine-limit":
                         ok = int.TryParse(value, out var limit) && limit > 0;
                         options.MachineLimit = limit;
+                        i++;
+                        break;
+                    case "--reply-delay-ms":
+                        ok = int.TryParse(value, out var delay) && delay >= 0;
+                        options.ReplyDelayMs = delay;
+                        i++;
+                        break;
+                    case "--approval-timeout-s":
+                        ok = int.TryParse(value, out var seconds) && seconds > 0;
+                        options.ApprovalTimeout = TimeSpan.FromSeconds(seconds);
                         i++;
                         break;
                     default:

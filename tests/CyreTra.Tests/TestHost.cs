@@ -26,10 +26,19 @@ namespace CyreTra.Tests
             Host = RhinoHost.Start(DocumentPath, TextWriter.Synchronized(_output));
         }
 
-        public RhinoHost Host { get; }
+        public RhinoHost Host { get; private set; }
         public string DocumentPath { get; }
         public string Root => _storage.Root;
         public string Output => _output.ToString();
+
+        /// <summary>Exits the host and starts it again on the same document, storage and settings.</summary>
+        public void Restart()
+        {
+            Host.Exit();
+            Grasshopper.Instances.Reset();
+            Rhino.RhinoDoc.SetActiveDoc(null);
+            Host = RhinoHost.Start(DocumentPath, TextWriter.Synchronized(_output));
+        }
 
         /// <summary>Waits up to 10 s for a condition that the UI thread or the plug-in's background work makes true.</summary>
         public static bool WaitFor(Func<bool> condition)

@@ -624,6 +624,8 @@ namespace CyreTra.Core.Client
                         : fileValidation.LinkedFileInfo.UserId;
                     licenseInfo.LicenseId = fileValidation.LinkedFileInfo.LicenseId;
                 }
+                // A reconnect connects again with the record this start connected with.
+                this.licenseValidation ??= licenseInfo;
                 var webSocketUrl = await ConnectToSessionAsync(licenseInfo, fileValidation);
 
                 if (string.IsNullOrEmpty(webSocketUrl))
@@ -1036,8 +1038,8 @@ namespace CyreTra.Core.Client
             ClientWebSocket candidate = null;
             try
             {
-                // A reconnect needs the license info passed to StartAsync and a known session;
-                // without them every attempt fails until the attempts run out.
+                // A reconnect needs the record StartAsync connected with and a known session;
+                // without a session every attempt fails until the attempts run out.
                 if (licenseValidation == null || string.IsNullOrEmpty(sessionId)) return false;
 
                 // No document guid is sent; the session is looked up by its id only.

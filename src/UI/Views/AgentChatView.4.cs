@@ -172,7 +172,7 @@ public partial class AgentChatView
         {
             // Handle not connected
             Logger.Warning("Not connected — cannot send prompt");
-            UpdateLastAgentMessage("Not connected.", false);
+            AddAgentMessage("Not connected.");
             RefreshConversationArea();
             ExitWaitingMode();
             return;

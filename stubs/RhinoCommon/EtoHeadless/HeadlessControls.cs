@@ -25,6 +25,9 @@ namespace Eto.Headless
     internal abstract class HeadlessControl<TWidget> : WidgetHandler<TWidget>, Control.IHandler, IHeadlessControl
         where TWidget : Control
     {
+        /// <summary>True when something listens to MouseDown or MouseUp (an event or an override): a button-like surface.</summary>
+        internal bool HandlesMouse => IsEventHandled(Eto.Forms.Control.MouseDownEvent) || IsEventHandled(Eto.Forms.Control.MouseUpEvent);
+
         private int width = -1;
         private int height = -1;
         private bool visible = true;
@@ -215,8 +218,6 @@ namespace Eto.Headless
 
         internal IReadOnlyList<PaintedText> Texts { get; private set; } = Array.Empty<PaintedText>();
 
-        /// <summary>True when something listens to MouseDown or MouseUp (an event or an override): a button-like surface.</summary>
-        internal bool HandlesMouse => IsEventHandled(Eto.Forms.Control.MouseDownEvent) || IsEventHandled(Eto.Forms.Control.MouseUpEvent);
 
         public void Create() { }
 

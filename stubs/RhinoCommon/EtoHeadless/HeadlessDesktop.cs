@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Eto.Drawing;
 using Eto.Forms;
@@ -46,7 +47,7 @@ namespace Eto.Headless
             return true;
         }
 
-        /// <summary>Sets the text of the focused text box, else of the first visible one in the most recent window; raises TextChanged.</summary>
+        /// <summary>Sets the text of the focused text box, else of the first visible one in the most recent window, as keystrokes would: KeyDown of its first character, then TextChanged with the caret at the end.</summary>
         internal static bool Type(string text)
         {
             var target = IsTypable(FocusedControl) && IsShowing(FocusedControl) ? (TextControl)FocusedControl : null;
@@ -59,6 +60,7 @@ namespace Eto.Headless
             if (target == null) return false;
             ActivateByUser(WindowOf(target));
             SetFocus(target);
+            if (!string.IsNullOrEmpty(text)) Events(target).OnKeyDown(target, new KeyEventArgs(Keys.None, KeyEventType.KeyDown, text[0]));
             target.Text = text ?? string.Empty;
             if (target is TextBox box) box.CaretIndex = box.Text.Length;
             if (target is TextArea area) area.CaretIndex = area.Text.Length;
@@ -91,6 +93,7 @@ namespace Eto.Headless
         {
             var window = Find(title);
             if (window == null) return false;
+            PaintAll(window);
             Print(window);
             return true;
         }
@@ -257,8 +260,8 @@ namespace Eto.Headless
                     Add(items, "link", link.Text, link);
                     break;
                 case CheckBox check:
-                    if (!string.IsNullOrWhiteSpace(check.Text))
-                        items.Add(new Item { Kind = "checkbox", Text = check.Text, Display = (check.Checked == true ? "[x] " : "[ ] ") + OneLine(check.Text), Control = check });
+                    var caption = string.IsNullOrWhiteSpace(check.Text) ? NameOf(check) : check.Text;
+                    items.Add(new Item { Kind = "checkbox", Text = caption, Display = (check.Checked == true ? "[x] " : "[ ] ") + OneLine(caption), Control = check });
                     break;
                 case Label label:
                     Add(items, "label", label.Text, label);
@@ -269,9 +272,13 @@ namespace Eto.Headless
                     items.Add(new Item { Kind = "textbox", Text = text, Display = string.IsNullOrEmpty(text) ? "(empty)" : OneLine(text), Control = control, Clickable = false });
                     break;
             }
+            if (control.Handler is ImageViewHandler image && image.HandlesMouse)
+                items.Add(new Item { Kind = "icon", Text = NameOf(control), Display = NameOf(control), Control = control });
             if (control.Handler is DrawableHandler drawable)
             {
                 var kind = drawable.HandlesMouse ? "button" : "text";
+                if (drawable.HandlesMouse && !drawable.Texts.Any(t => !string.IsNullOrWhiteSpace(t.Text)))
+                    items.Add(new Item { Kind = "icon", Text = NameOf(control), Display = NameOf(control), Control = control });
                 string last = null;
                 foreach (var painted in drawable.Texts)
                 {
@@ -350,6 +357,39 @@ namespace Eto.Headless
             for (var c = control; c != null; c = Up(c))
                 if (!c.Enabled) return false;
             return true;
+        }
+
+        /// <summary>
+        /// What a user calls a control that shows no text: the field that holds it in its window or
+        /// one of its containers (without a leading underscore), else its type's name.
+        /// </summary>
+        private static string NameOf(Control control)
+        {
+            for (var owner = Up(control); owner != null; owner = Up(owner))
+            {
+                var field = ControlFields(owner.GetType()).FirstOrDefault(f => ReferenceEquals(f.GetValue(owner), control));
+                if (field != null) return field.Name.TrimStart('_');
+            }
+            return control.GetType().Name;
+        }
+
+        private static readonly Dictionary<Type, FieldInfo[]> controlFields = new Dictionary<Type, FieldInfo[]>();
+
+        /// <summary>The instance fields of a type and its bases that can hold a control.</summary>
+        private static FieldInfo[] ControlFields(Type type)
+        {
+            lock (controlFields)
+            {
+                if (!controlFields.TryGetValue(type, out var fields))
+                {
+                    fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                        .Concat(type.BaseType == null ? Array.Empty<FieldInfo>() : ControlFields(type.BaseType))
+                        .Where(f => typeof(Control).IsAssignableFrom(f.FieldType))
+                        .ToArray();
+                    controlFields[type] = fields;
+                }
+                return fields;
+            }
         }
 
         private static Window Find(string title) => string.IsNullOrWhiteSpace(title)

@@ -96,7 +96,12 @@ namespace Eto.Headless
     {
         private int caretIndex;
 
-        protected override void OnTextSet() => caretIndex = Math.Min(caretIndex, Text.Length);
+        /// <summary>New text puts the caret at its end, as typing does.</summary>
+        protected override void OnTextSet()
+        {
+            caretIndex = Text.Length;
+            Selection = Range.FromLength(Text.Length, 0);
+        }
 
         public void SelectAll() => Selection = Range.FromLength(0, Text.Length);
 
@@ -142,7 +147,12 @@ namespace Eto.Headless
 
         private TextArea.ICallback Events => (TextArea.ICallback)Callback;
 
-        protected override void OnTextSet() => caretIndex = Math.Min(caretIndex, Text.Length);
+        /// <summary>New text puts the caret at its end, as typing does.</summary>
+        protected override void OnTextSet()
+        {
+            caretIndex = Text.Length;
+            selection = Range.FromLength(Text.Length, 0);
+        }
 
         public void Append(string text, bool scrollToCursor) => Text += text;
 
@@ -356,12 +366,21 @@ namespace Eto.Headless
         }
     }
 
-    /// <summary>ShowDialog answers Cancel: nobody picks a file.</summary>
+    /// <summary>ShowDialog asks on the host's command line: the next input line is the file's name; an empty one cancels.</summary>
     internal sealed class OpenFileDialogHandler : WidgetHandler<OpenFileDialog>, OpenFileDialog.IHandler
     {
         private readonly List<FileFilter> filters = new List<FileFilter>();
 
-        public DialogResult ShowDialog(Window parent) => DialogResult.Cancel;
+        public DialogResult ShowDialog(Window parent)
+        {
+            var read = Rhino.Input.Custom.GetBaseClass.ReadLine;
+            if (read == null) return DialogResult.Cancel;
+            Rhino.RhinoApp.WriteLine((string.IsNullOrEmpty(Title) ? "Open" : Title) + ": name of the file (empty cancels):");
+            var answer = read()?.Trim().Trim('"');
+            if (string.IsNullOrEmpty(answer)) return DialogResult.Cancel;
+            FileName = System.IO.Path.GetFullPath(answer);
+            return DialogResult.Ok;
+        }
 
         public void InsertFilter(int index, FileFilter filter) => filters.Insert(Math.Clamp(index, 0, filters.Count), filter);
 
