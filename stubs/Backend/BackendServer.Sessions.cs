@@ -20,7 +20,6 @@ namespace MelratiaBackend
             public string UserId;
             public string FilePath;
             public string DocumentGuid;
-            public bool Connected;
             public readonly List<TaskRecord> Tasks = new List<TaskRecord>();
             public readonly HashSet<string> ToolsAllowedForSession = new HashSet<string>();
         }
@@ -53,7 +52,7 @@ namespace MelratiaBackend
         /// <summary>Session requests need a plug-in token; the session belongs to the token's account.</summary>
         private async Task SessionRequest(HttpContext context, Func<Account, JsonObject, string, HttpContext, IResult> handle)
         {
-            var account = AccountForToken(context.Request.Headers.Authorization.ToString().Replace("Bearer ", string.Empty).Trim());
+            var account = AccountForToken(BearerToken(context));
             var body = HttpMethods.IsGet(context.Request.Method) ? null : await ReadBody(context);
             IResult result;
             if (account == null)
@@ -124,7 +123,6 @@ namespace MelratiaBackend
         {
             if (!OwnSession(account, id, out var session))
                 return Error(StatusCodes.Status404NotFound, "session not found");
-            session.Connected = false;
             Print($"session {Short(id)} ended");
             return Results.Json(new JsonObject());
         }
@@ -197,7 +195,6 @@ namespace MelratiaBackend
             using var socket = await context.WebSockets.AcceptWebSocketAsync();
             using var ended = CancellationTokenSource.CreateLinkedTokenSource(
                 context.RequestAborted, context.RequestServices.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping);
-            lock (_lock) session.Connected = true;
             await new AgentSocket(this, session, socket).RunAsync(ended.Token);
         }
 

@@ -147,8 +147,8 @@ namespace MelratiaBackend
                     }, statusCode: StatusCodes.Status426UpgradeRequired).ExecuteAsync(context);
                     return;
                 }
-                string authorization = context.Request.Headers.Authorization.ToString();
-                if (authorization.StartsWith("Bearer ", StringComparison.Ordinal) && AccountForToken(authorization.Substring(7).Trim()) == null)
+                string token = BearerToken(context);
+                if (token != null && AccountForToken(token) == null)
                 {
                     await Error(StatusCodes.Status401Unauthorized, "unauthorized").ExecuteAsync(context);
                     return;
@@ -243,6 +243,13 @@ namespace MelratiaBackend
         }
 
         // ---- helpers ----
+
+        /// <summary>The request's bearer token, or null.</summary>
+        private static string BearerToken(HttpContext context)
+        {
+            string authorization = context.Request.Headers.Authorization.ToString();
+            return authorization.StartsWith("Bearer ", StringComparison.Ordinal) ? authorization.Substring(7).Trim() : null;
+        }
 
         /// <summary>A plug-in token: the account's id and email, signed by this server.</summary>
         private static string IssueToken(Account account)

@@ -218,7 +218,6 @@ namespace Eto.Headless
 
         internal IReadOnlyList<PaintedText> Texts { get; private set; } = Array.Empty<PaintedText>();
 
-
         public void Create() { }
 
         public void Create(bool largeCanvas) { }

@@ -62,8 +62,6 @@ namespace Eto.Headless
             SetFocus(target);
             if (!string.IsNullOrEmpty(text)) Events(target).OnKeyDown(target, new KeyEventArgs(Keys.None, KeyEventType.KeyDown, text[0]));
             target.Text = text ?? string.Empty;
-            if (target is TextBox box) box.CaretIndex = box.Text.Length;
-            if (target is TextArea area) area.CaretIndex = area.Text.Length;
             return true;
         }
 
@@ -272,13 +270,16 @@ namespace Eto.Headless
                     items.Add(new Item { Kind = "textbox", Text = text, Display = string.IsNullOrEmpty(text) ? "(empty)" : OneLine(text), Control = control, Clickable = false });
                     break;
             }
-            if (control.Handler is ImageViewHandler image && image.HandlesMouse)
-                items.Add(new Item { Kind = "icon", Text = NameOf(control), Display = NameOf(control), Control = control });
+            // A clickable surface that shows no text is listed by name.
+            if ((control.Handler is ImageViewHandler image && image.HandlesMouse)
+                || (control.Handler is DrawableHandler surface && surface.HandlesMouse && !surface.Texts.Any(t => !string.IsNullOrWhiteSpace(t.Text))))
+            {
+                var name = NameOf(control);
+                items.Add(new Item { Kind = "icon", Text = name, Display = name, Control = control });
+            }
             if (control.Handler is DrawableHandler drawable)
             {
                 var kind = drawable.HandlesMouse ? "button" : "text";
-                if (drawable.HandlesMouse && !drawable.Texts.Any(t => !string.IsNullOrWhiteSpace(t.Text)))
-                    items.Add(new Item { Kind = "icon", Text = NameOf(control), Display = NameOf(control), Control = control });
                 string last = null;
                 foreach (var painted in drawable.Texts)
                 {
