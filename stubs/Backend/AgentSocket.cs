@@ -121,7 +121,7 @@ namespace MelratiaBackend
             bool newTask = (bool?)frame["newTask"] == true || task == null;
             if (newTask)
             {
-                task = new BackendServer.TaskRecord { Id = "task_" + Guid.NewGuid().ToString("N"), Title = TitleOf(message) };
+                task = new BackendServer.TaskRecord { Id = "task_" + Guid.NewGuid().ToString("N"), Title = TitleOf(message), Prompt = message };
                 _currentTask = task;
                 _server.Record(() => _session.Tasks.Add(task));
             }
@@ -153,12 +153,12 @@ namespace MelratiaBackend
                 }
                 await EventAsync(requestId, "react_complete", new JsonObject { ["finalAnswer"] = reply });
                 await SendAsync(new JsonObject { ["type"] = "agent_complete", ["requestId"] = requestId });
-                Finish(task, message, reply, actions, "completed");
+                Finish(task, newTask ? null : message, reply, actions, "completed");
             }
             catch (OperationCanceledException)
             {
                 await SendAsync(new JsonObject { ["type"] = "agent_stopped", ["requestId"] = requestId });
-                Finish(task, message, answer.ToString(), actions, "stopped");
+                Finish(task, newTask ? null : message, answer.ToString(), actions, "stopped");
             }
             finally
             {
@@ -224,7 +224,7 @@ namespace MelratiaBackend
                 {
                     ["prompt"] = prompt,
                     ["response"] = response,
-                    ["steps"] = new JsonArray(new JsonObject { ["iteration"] = 1, ["content"] = response, ["actions"] = actions })
+                    ["steps"] = new JsonArray(new JsonObject { ["iteration"] = 1, ["actions"] = actions })
                 });
                 task.Status = status;
                 task.CompletedAt = DateTime.UtcNow;

@@ -28,6 +28,7 @@ namespace MelratiaBackend
         {
             public string Id;
             public string Title;
+            public string Prompt;
             public string Status = "active";
             public DateTime CreatedAt = DateTime.UtcNow;
             public DateTime? CompletedAt;
@@ -161,7 +162,7 @@ namespace MelratiaBackend
                 ["id"] = task.Id,
                 ["title"] = task.Title,
                 ["status"] = task.Status,
-                ["prompt"] = task.Turns.Count > 0 ? task.Turns[0]["prompt"]?.DeepClone() : null,
+                ["prompt"] = task.Prompt,
                 ["turns"] = turns
             });
         }

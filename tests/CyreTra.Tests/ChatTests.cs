@@ -205,14 +205,20 @@ namespace CyreTra.Tests
         }
 
         [Fact]
-        public void Restart_ReconnectsTheSession_AndRestoresTheEarlierTasksAsCards()
+        public void Restart_ReconnectsTheSession_AndRestoresTheEarlierTasksAsCards_EachAnswerOnce()
         {
             OpenChat();
             Send("first task");
-            WaitForChat("button: first task");
+            WaitForChat("grasshopper_doc.)");
+            Send("get_gh_doc_info {}");
+            WaitForApproval();
+            Line("click Drawable");
+            WaitForChat("get_gh_doc_info result:");
             Line("click newTaskBtn");
+            WaitForChat("button: First task");
             Send("second task");
-            WaitForChat("button: second task");
+            WaitForChat("button: (Context received: grasshopper_doc.)");
+            var live = Chat();
             var sessionId = Client.CurrentSessionId;
 
             _test.Restart();
@@ -220,8 +226,11 @@ namespace CyreTra.Tests
 
             Assert.Equal(sessionId, Client.CurrentSessionId);
             WaitForChat("button: First task");
-            Assert.Contains("Second task", Chat());
+            Assert.Equal(live, Chat());
             Assert.NotEmpty(MelratiaDependencyInjection.TaskHistoryManager.GetRecentTasks());
+            Line("click First task");
+            WaitForChat("button: get_gh_doc_info {}");
+            Assert.Single(Chat().Split('\n'), line => line.Contains("get_gh_doc_info result:"));
         }
 
         [Fact]
