@@ -91,14 +91,18 @@ namespace Grasshopper.Kernel.Types
 
         private protected override bool TryFromGeometry(GeometryBase geometry, out Brep value)
         {
-            switch (geometry)
-            {
-                case Brep b: value = b; return true;
-                case Extrusion e: value = e.ToBrep(true); return value != null;
-                case Surface s: value = s.ToBrep(); return value != null;
-                default: value = null; return false;
-            }
+            value = BrepOf(geometry);
+            return value != null;
         }
+
+        /// <summary>The geometry as a brep: a brep itself, or an extrusion or surface converted; null for anything else.</summary>
+        internal static Brep BrepOf(GeometryBase geometry) => geometry switch
+        {
+            Brep b => b,
+            Extrusion e => e.ToBrep(true),
+            Surface s => s.ToBrep(),
+            _ => null
+        };
     }
 
     public class GH_Surface : GH_GeometricGoo<Surface>
@@ -138,13 +142,7 @@ namespace Grasshopper.Kernel.Types
                 value = geometry as Curve;
                 return value != null;
             }
-            Brep brep = geometry switch
-            {
-                Brep b => b,
-                Extrusion e => e.ToBrep(true),
-                Surface s => s.ToBrep(),
-                _ => null
-            };
+            Brep brep = GH_Brep.BrepOf(geometry);
             if (brep == null || EdgeIndex >= brep.Edges.Count) return false;
             value = brep.Edges[EdgeIndex];
             return value != null;
