@@ -202,12 +202,13 @@ namespace CyreTra.Core.Adapter
                 Logger.Info("[adapter] Reporting the document to the desktop app without registering it");
             }
 
-            bool handshakeOk = await PerformHandshakeAsync(_cts.Token).ConfigureAwait(false);
+            CancellationToken handshakeToken = _cts.Token;
+            bool handshakeOk = await PerformHandshakeAsync(handshakeToken).ConfigureAwait(false);
             if (!handshakeOk)
             {
                 // A failed handshake after cancellation is reported as stopping, not as a refusal,
                 // so a shutdown does not look like the Desktop rejecting the plugin.
-                if (_cts.Token.IsCancellationRequested)
+                if (handshakeToken.IsCancellationRequested)
                 {
                     Logger.Debug("[adapter] Handshake interrupted — connection is stopping, not reporting as refused");
                 }
