@@ -42,6 +42,7 @@ public static class CadToolDispatcher
         try
         {
             var tcs = new TaskCompletionSource<string>();
+            RhinoDoc? toolDoc = null;
 
             // Task.Run keeps the UI-thread marshal from blocking this caller, so the timeout below
             // can fire even when the UI thread is busy.
@@ -53,6 +54,7 @@ public static class CadToolDispatcher
                     {
                         try
                         {
+                            toolDoc = RhinoDoc.ActiveDoc;
                             var result = MelratiaDependencyInjection.ToolExecutor.ProcessTool(
                                 new JObject { ["type"] = tool, ["params"] = parameters },
                                 "agent");
@@ -91,11 +93,10 @@ public static class CadToolDispatcher
                     var lateBy = sw.ElapsedMilliseconds - elapsedAtTimeout;
                     Logger.Warning($"Tool '{tool}' resolved {lateBy}ms after timeout — " +
                         $"{(modifiesDocument ? "rolling back document mutations" : "no mutations to roll back")}");
-                    if (modifiesDocument)
+                    if (modifiesDocument && t.Status == TaskStatus.RanToCompletion)
                     {
-                        // Undo hits whatever document is active when the tool finishes, which may
-                        // not be the document it started on.
-                        RhinoApp.InvokeOnUiThread((Action)(() => RhinoDoc.ActiveDoc?.Undo()));
+                        // Undo targets the document that was active when the tool started.
+                        RhinoApp.InvokeOnUiThread((Action)(() => toolDoc?.Undo()));
                     }
                 }, TaskScheduler.Default);
 
