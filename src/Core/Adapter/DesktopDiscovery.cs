@@ -121,8 +121,16 @@ public static class DesktopDiscovery
             Logger.Debug($"[adapter] Discovery file version '{version}' is not supported");
             return false;
         }
-        // Value<int> throws on a non-integer pid, and nothing in this method catches that.
-        var pid = parsed["pid"] == null ? 0 : parsed["pid"]!.Value<int>();
+        // Value<int> throws on a non-integer pid; that counts as an unparsable file.
+        int pid;
+        try
+        {
+            pid = parsed["pid"] == null ? 0 : parsed["pid"]!.Value<int>();
+        }
+        catch
+        {
+            return false;
+        }
         if (pid <= 0)
             return false;
 
