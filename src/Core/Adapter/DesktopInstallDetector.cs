@@ -42,8 +42,7 @@ public static class DesktopInstallDetector
                 if (displayName == null || !displayName.StartsWith(DisplayName, StringComparison.Ordinal))
                     continue;
 
-                // The first matching entry decides; if neither candidate exists, later entries and
-                // HKLM are not checked.
+                // If neither candidate exists for this entry, later entries and HKLM are checked.
                 var installLocation = entry!.GetValue("InstallLocation") as string;
                 if (!string.IsNullOrEmpty(installLocation))
                 {
@@ -74,7 +73,7 @@ public static class DesktopInstallDetector
 
                 // A matching DisplayName was found but neither candidate resolved to a real file.
                 Logger.Warning("[DesktopInstallDetector] Found Melratia's uninstall entry but no usable executable path.");
-                return false;
+                continue;
             }
         }
         return false;
