@@ -170,7 +170,14 @@ namespace CyreTra.Core.Adapter
                         // A cancelled command gets no fallback answer.
                         if (!item.Cancellation.IsCancellationRequested)
                         {
-                            await _sendFallback(item.Id, item.Tool, ex.Message).ConfigureAwait(false);
+                            try
+                            {
+                                await _sendFallback(item.Id, item.Tool, ex.Message).ConfigureAwait(false);
+                            }
+                            catch (Exception sendEx)
+                            {
+                                Logger.Error($"[queue] Failed to send the fallback for {item.Id}: {sendEx.Message}");
+                            }
                         }
                     }
                     finally
