@@ -130,11 +130,10 @@ namespace CyreTra.Core.Client
                     return;
                 }
 
-                // Drop events with neither text nor a tool-complete side-effect.
-                if (string.IsNullOrEmpty(info.Content) && !info.IsToolComplete) return;
+                // Drop events with neither text nor a tool-complete side-effect, except render_image.
+                if (string.IsNullOrEmpty(info.Content) && !info.IsToolComplete && info.EventType != "render_image") return;
 
-                // Only events with Content or IsToolComplete get here, so a render_image event
-                // with an ImageUrl but no content was already dropped above.
+                // Only events with Content or IsToolComplete, or render_image events, get here.
                 switch (info.EventType)
                 {
                     case "start":
