@@ -63,6 +63,7 @@ namespace CyreTra.Core.Client
             public int AbortSent; // 0 → 1 once the cooperative abort has been sent
         }
         private readonly CancellationTokenSource cancellationTokenSource;
+        private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
         private readonly HttpClient httpClient;
         private readonly object lockObject = new object();
         private readonly ConcurrentDictionary<string, PendingPrompt> _pendingPrompts
@@ -790,6 +791,7 @@ namespace CyreTra.Core.Client
         {
             var buffer = new byte[8192];
             var messageBuilder = new StringBuilder();
+            var decoder = Encoding.UTF8.GetDecoder();
 
             try
             {
@@ -801,9 +803,10 @@ namespace CyreTra.Core.Client
 
                     if (result.MessageType == WebSocketMessageType.Text)
                     {
-                        // Decoding each 8192-byte chunk on its own can split a multi-byte UTF-8
-                        // character that straddles two chunks.
-                        messageBuilder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                        // The decoder keeps partial multi-byte UTF-8 characters between chunks.
+                        var chars = new char[decoder.GetCharCount(buffer, 0, result.Count, result.EndOfMessage)];
+                        var charCount = decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage);
+                        messageBuilder.Append(chars, 0, charCount);
 
                         if (result.EndOfMessage)
                         {
@@ -893,12 +896,20 @@ namespace CyreTra.Core.Client
                 // and disposal cancels the send.
                 var token = cancellationToken == default ? cancellationTokenSource.Token : cancellationToken;
 
-                await target.SendAsync(
-                    new ArraySegment<byte>(jsonBytes),
-                    WebSocketMessageType.Text,
-                    true,
-                    token
-                );
+                await sendLock.WaitAsync(token);
+                try
+                {
+                    await target.SendAsync(
+                        new ArraySegment<byte>(jsonBytes),
+                        WebSocketMessageType.Text,
+                        true,
+                        token
+                    );
+                }
+                finally
+                {
+                    sendLock.Release();
+                }
 
                 return true;
             }
@@ -1189,15 +1200,14 @@ namespace CyreTra.Core.Client
                 // ReceiveAsync — cap the wait at 2s and force-cancel if needed.
                 if (receiveTask != null)
                 {
-                    // The wait is capped at 2 s; the forced cancel then cancels the client-wide
-                    // token, which also stops later sends and the command worker.
+                    // The wait is capped at 2 s; the socket is then aborted, which ends the
+                    // pending receive.
                     var completed = await Task.WhenAny(receiveTask, Task.Delay(TimeSpan.FromSeconds(2))).ConfigureAwait(false);
                     if (!ReferenceEquals(completed, receiveTask))
                     {
                         Logger.Warning("Receive loop did not exit within 2s after close, forcing cancellation");
-                        // The client-wide source is never recreated, so after this forced cancel
-                        // the same instance cannot reconnect or send again.
-                        cancellationTokenSource.Cancel();
+                        // Aborting the socket leaves the client-wide token usable for a later start.
+                        webSocket?.Abort();
                         try { await receiveTask.ConfigureAwait(false); } catch { }
                     }
                 }
@@ -1844,7 +1854,15 @@ namespace CyreTra.Core.Client
             try
             {
                 var bytes = Encoding.UTF8.GetBytes(messageJson);
-                await webSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, cancellationTokenSource.Token);
+                await sendLock.WaitAsync(cancellationTokenSource.Token);
+                try
+                {
+                    await webSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, cancellationTokenSource.Token);
+                }
+                finally
+                {
+                    sendLock.Release();
+                }
             }
             catch (Exception ex)
             {
