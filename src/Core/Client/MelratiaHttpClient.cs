@@ -42,7 +42,7 @@ namespace CyreTra.Core.Client
         private static HttpClient _inner = new HttpClient
         {
             // Generous timeout because image delivery and LLM calls can be slow.
-            Timeout = TimeSpan.FromSeconds(30),
+            Timeout = TimeSpan.FromSeconds(100),
         };
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace CyreTra.Core.Client
                 Logger.Debug($"→ {request.Method} {request.RequestUri?.AbsolutePath} X-Plugin-Version={PluginVersion}");
             }
 
-            // The whole request goes through one shared client, so its 30-second timeout also
+            // The whole request goes through one shared client, so its 100-second timeout also
             // applies to slow image and model calls.
             var response = await _inner.SendAsync(request, cancellationToken).ConfigureAwait(false);
 
