@@ -81,7 +81,7 @@ namespace CyreTra.Core.Common
             {
                 // Once "type" is exactly "image" (case-sensitive), only source.data is looked at,
                 // and the mime_type branch below is never reached, even when it fails.
-                string data = obj["source"]?["data"]?.ToString();
+                string data = (obj["source"] as JObject)?["data"]?.ToString();
                 if (string.IsNullOrEmpty(data))
                 {
                     Logger.Debug("ImagePayloadParser: type=image but source.data is missing");
