@@ -58,6 +58,12 @@ namespace CyreTra.Tests
             inspected = Run("inspect_gh_node", new { node = add });
             Assert.Equal(new[] { 0, 1 }, inspected["inputs"].Select(i => (int)i["source_count"]).ToArray());
 
+            Assert.Equal("partial", (string)Run("create_gh_edges", new { edges = new object[]
+            {
+                new { from_node = "b", from_port = Port("Number Slider"), to_node = add, to_port = Port("A") },
+                "not an edge"
+            } })["status"]);
+
             Assert.Equal("success", (string)Run("delete_gh_nodes", new { nodes = new[] { "a", "b" } })["status"]);
             Assert.Equal(0, (int)Run("inspect_gh_node", new { node = add })["inputs"][1]["source_count"]);
         }

@@ -239,7 +239,7 @@ public class BatchCreateGhEdges : ITool
 
             return new JObject
             {
-                ["status"]    = succeeded > 0 ? "success" : "error",
+                ["status"]    = BatchCreateGhNodes.BatchStatus(succeeded, failed),
                 ["applied"]   = applied,
                 ["total"]     = edgesArr.Count,
                 ["succeeded"] = succeeded,
