@@ -88,6 +88,10 @@ namespace CyreTra.Tests
 
             Assert.Equal("success", (string)Run("open_gh_doc", new { file_path = (string)first["document_path"] })["status"]);
             Assert.Contains(Run("get_gh_doc_info", new { })["all_documents"], d => (string)d["document_name"] == "first");
+
+            var again = Run("create_gh_doc", new { document_name = "first" });
+            Assert.Equal("first_1", (string)again["document_name"]);
+            Assert.NotEqual((string)first["document_path"], (string)again["document_path"]);
         }
 
         [Fact]

@@ -26,8 +26,8 @@ namespace CyreTra.Core.Functions
                 Utils.EnsureGrasshopperReady(15000, 100);
                 var newDoc = new GH_Document();
                 string documentName = parameters?["document_name"]?.ToString();
-                // A blank or missing name falls back to a fixed default, so repeated calls without
-                // a name reuse the same file path.
+                // A blank or missing name falls back to a fixed default; an existing file of that
+                // name gets a numbered suffix rather than being replaced.
                 string safeName = string.IsNullOrWhiteSpace(documentName) ? "untitled_gh_document" : documentName.Trim();
 
                 string pathForSave = parameters?["document_path"]?.ToString();
@@ -45,6 +45,12 @@ namespace CyreTra.Core.Functions
                 Directory.CreateDirectory(pathForSave);
 
                 string ghDocPath = Path.Combine(pathForSave, safeName + ".gh");
+                string baseName = safeName;
+                for (int i = 1; File.Exists(ghDocPath); i++)
+                {
+                    safeName = $"{baseName}_{i}";
+                    ghDocPath = Path.Combine(pathForSave, safeName + ".gh");
+                }
                 newDoc.FilePath = ghDocPath;
 
                 // The document is registered and shown on the canvas before the save, so a failed
