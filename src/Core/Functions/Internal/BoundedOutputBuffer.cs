@@ -58,7 +58,16 @@ namespace CyreTra.Core.Functions.Internal
                     // partial line is kept. If that prefix has no '\n', none of the chunk is kept.
                     if (_accumulatedLines + chunkLines > _maxLines)
                     {
-                        int lastNewline = appendablePart > 0 ? chunk.LastIndexOf('\n', appendablePart - 1) : -1;
+                        int lastNewline = -1;
+                        int allowedLines = _maxLines - _accumulatedLines;
+                        for (int i = 0; i < appendablePart && allowedLines > 0; i++)
+                        {
+                            if (chunk[i] == '\n')
+                            {
+                                lastNewline = i;
+                                allowedLines--;
+                            }
+                        }
                         if (lastNewline >= 0)
                         {
                             appendablePart = lastNewline + 1; // include the '\n'
