@@ -552,6 +552,7 @@ namespace CyreTra.Core.Functions
             }
             
             // Solves right after wiring so data read next reflects the new connection.
+            targetParam.ExpireSolution(false);
             SolveSynchronously(doc);
         }
 
