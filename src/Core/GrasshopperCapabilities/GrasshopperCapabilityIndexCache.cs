@@ -31,6 +31,7 @@ namespace CyreTra.Core.GrasshopperCapabilities
 
         private readonly object syncRoot = new object();
         private GrasshopperCapabilityIndex cached;
+        private long generation;
 
         /// <summary>
         /// Returns the cached index, or invokes <paramref name="loader"/> on a miss
@@ -50,13 +51,15 @@ namespace CyreTra.Core.GrasshopperCapabilities
                 throw new ArgumentNullException(nameof(loader));
             }
 
-            // The lock only guards reading and writing the reference; the loader runs outside it.
+            // The lock only guards reading and writing the reference and generation; the loader runs outside it.
+            long startGeneration;
             lock (syncRoot)
             {
                 if (cached != null)
                 {
                     return cached;
                 }
+                startGeneration = generation;
             }
 
             // Load outside the lock; see method summary above.
@@ -68,7 +71,10 @@ namespace CyreTra.Core.GrasshopperCapabilities
             {
                 lock (syncRoot)
                 {
-                    cached = loaded;
+                    if (generation == startGeneration)
+                    {
+                        cached = loaded;
+                    }
                 }
             }
 
@@ -84,6 +90,7 @@ namespace CyreTra.Core.GrasshopperCapabilities
             lock (syncRoot)
             {
                 cached = null;
+                generation++;
             }
         }
     }
