@@ -291,9 +291,9 @@ namespace CyreTra.Core.History.TaskHistory
             TaskManagement.TaskHistory snapshot;
             lock (_lock)
             {
-                // Holds the live object rather than a copy, so changes made during the write can
-                // reach storage.
-                snapshot = _history;
+                // Copies the task list under the lock, so changes made during the write do not
+                // reach this save.
+                snapshot = new TaskManagement.TaskHistory { CurrentTaskId = _history.CurrentTaskId, Tasks = new List<Task>(_history.Tasks) };
             }
 
             try
