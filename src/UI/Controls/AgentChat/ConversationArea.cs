@@ -121,6 +121,10 @@ namespace CyreTra.UI.Controls.AgentChat
 
             if (_messages == null || _messages.Count == 0)
             {
+                _imageHitAreas.Clear();
+                _messageHitAreas.Clear();
+                _scriptHitAreas.Clear();
+                _linkHitAreas.Clear();
                 if (ShowSeparatorWhenEmpty)
                     DrawNewTaskSeparator(g);
                 return;
