@@ -250,7 +250,7 @@ public class AgentFloatingButton : Form
     {
         if (_instance != null && !_instance.IsDisposed)
         {
-            // ForceClose drops the static reference without closing this form; the next
+            // ForceClose closes this form and drops the static reference; the next
             // ShowButtonAsync builds a new instance.
             if (_instance._chatWindow != null)
             {
@@ -264,6 +264,8 @@ public class AgentFloatingButton : Form
                 _instance._stopTaskTooltip = null;
             }
             
+            _instance.UnsubscribeFromMainWindowEvents();
+            _instance.Close();
             _instance = null;
         }
     }
@@ -293,6 +295,22 @@ public class AgentFloatingButton : Form
             mainWindow.LocationChanged += OnMainWindowLocationChanged;
         }
         UpdatePosition();
+    }
+
+    private void UnsubscribeFromMainWindowEvents()
+    {
+        Window mainWindow = null;
+        try
+        {
+            mainWindow = Rhino.UI.RhinoEtoApp.MainWindow;
+        }
+        catch { }
+
+        if (mainWindow != null)
+        {
+            mainWindow.SizeChanged -= OnMainWindowSizeChanged;
+            mainWindow.LocationChanged -= OnMainWindowLocationChanged;
+        }
     }
 
     private void OnMainWindowSizeChanged(object sender, EventArgs e)
