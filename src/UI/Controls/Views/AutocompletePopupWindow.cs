@@ -212,9 +212,9 @@ namespace CyreTra.UI.Controls.Views
         public void SelectPrevious()
         {
             if (_commands.Count == 0) return;
-            // Wraps around: from index 0 it goes to the last item; from -1 with 5 items it goes to
-            // (−2 + 5) % 5 = 3.
-            _selectedIndex = (_selectedIndex - 1 + _commands.Count) % _commands.Count;
+            // Wraps around within the drawn rows: from index 0 it goes to the last visible item;
+            // from -1 with 3 items it goes to (−2 + 3) % 3 = 1.
+            _selectedIndex = (_selectedIndex - 1 + Math.Min(_commands.Count, MaxVisibleItems)) % Math.Min(_commands.Count, MaxVisibleItems);
             _content.Invalidate();
         }
 
@@ -224,8 +224,8 @@ namespace CyreTra.UI.Controls.Views
         public void SelectNext()
         {
             if (_commands.Count == 0) return;
-            // From -1 the first press selects index 0; from the last index it wraps back to 0.
-            _selectedIndex = (_selectedIndex + 1) % _commands.Count;
+            // From -1 the first press selects index 0; from the last visible index it wraps back to 0.
+            _selectedIndex = (_selectedIndex + 1) % Math.Min(_commands.Count, MaxVisibleItems);
             _content.Invalidate();
         }
 
