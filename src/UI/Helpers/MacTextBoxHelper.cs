@@ -394,7 +394,7 @@ namespace CyreTra.UI.Helpers
             if (!HostUtils.RunningOnOSX) return;
 
             // Store cursor position before losing focus, restore it after gaining focus
-            Eto.Forms.Range<int> lastSelection = new Eto.Forms.Range<int>(0, 0);
+            Eto.Forms.Range<int> lastSelection = new Eto.Forms.Range<int>(0, -1);
 
             textBox.LostFocus += (sender, e) =>
             {
