@@ -513,9 +513,9 @@ namespace CyreTra.UI.Views
         #endregion
 
         /// <summary>
-        /// This reads the connection manager without a null check, unlike the approval code.
+        /// This reads the connection manager with a null check, like the approval code.
         /// </summary>
-        private string CurrentChatSessionId => (MelratiaDependencyInjection.ConnectionManager.ActiveConnection as MelratiaClient)?.CurrentSessionId;
+        private string CurrentChatSessionId => (MelratiaDependencyInjection.ConnectionManager?.ActiveConnection as MelratiaClient)?.CurrentSessionId;
 
         /// <summary>
         /// Handle send button click.
