@@ -335,7 +335,7 @@ public class DesktopMigrationNoticeView : BaseFloatingDialog
     {
         // Loops through the same guard as the next button, so a target beyond the last card stops
         // at card index 3 and a target at or below the current card does nothing.
-        while (_currentCard < cardIndex)
+        while (_currentCard < cardIndex && _currentCard < TotalCards - 1)
             OnNextClicked();
     }
 
