@@ -72,10 +72,10 @@ namespace CyreTra.Commands
         /// </summary>
         private Result ExecuteLegacyConnectionFlow()
         {
-            // Debounce: a second concurrent call must not start another launch (#316).
+            // Debounce: a second concurrent call must not start another launch.
             if (_executeInProgress)
             {
-                Logger.Info("[LaunchMelratia] Already in progress, ignoring duplicate call (#316)");
+                Logger.Info("[LaunchMelratia] Already in progress, ignoring duplicate call");
                 return Result.Success;
             }
             _executeInProgress = true;
@@ -118,7 +118,7 @@ namespace CyreTra.Commands
             }
         }
 
-        // Reentrance guard (#316). See ExecuteLegacyConnectionFlow() for details.
+        // Reentrance guard. See ExecuteLegacyConnectionFlow() for details.
         private static volatile bool _executeInProgress;
 
         /// <summary>

@@ -192,12 +192,12 @@ public partial class AgentChatView
         {
             var provisional = await MelratiaDependencyInjection.TaskHistoryManager.CreateNewTaskAsync();
             _previousLocalTaskId = provisional.Id;
-            Logger.Debug($"Provisional task created at prompt-send: {Logger.MaskId(provisional.Id)} (issue #325)");
+            Logger.Debug($"Provisional task created at prompt-send: {Logger.MaskId(provisional.Id)}");
         }
 
         Logger.Debug($"Sending prompt... (newTask={sendAsNewTask})");
         // Detect render/grasshopper mode from previous mode or from /render /grasshopper /sync tags in the prompt text
-        // Issue #441: tool-result injections (RhinoScriptSyntax copy-to-chat) inherit the conversation's
+        // Tool-result injections (RhinoScriptSyntax copy-to-chat) inherit the conversation's
         // previous mode — there's no slash command in the prompt because the user copied a script
         // form into the chat box, not a typed user prompt.
         bool isRenderMode = _previousChatInputMode == ChatInputMode.RenderMode
@@ -207,7 +207,7 @@ public partial class AgentChatView
         bool isSyncMode = prompt != null && prompt.IndexOf("/sync", StringComparison.OrdinalIgnoreCase) >= 0;
 
         // /drawing tells the backend to register the Melratia Vision producer plugin
-        // for this chat session (issue #459). The slash command handler already
+        // for this chat session. The slash command handler already
         // gates on IsSupportedHost — repeat the gate here so we never set a
         // decorated flag from an unsupported host even if the slash path bypassed it.
         bool isDrawingMode = global::CyreTra.Core.SlashCommands.Commands.DrawingCommand.IsSupportedHost
@@ -353,7 +353,7 @@ public partial class AgentChatView
 
         var promptContext = new global::CyreTra.Core.Prompting.PromptDecorationContext(
             isRenderMode: isRenderMode,
-            isToolResultInjection: toolResultInjection != null,  // Issue #441 bypass
+            isToolResultInjection: toolResultInjection != null,
             isGrasshopperMode: isGrasshopperMode,
             isGrasshopperWindowOpen: ghEditorOpened,
             openGhDocs: openGhDocuments,

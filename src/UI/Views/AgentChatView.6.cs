@@ -91,7 +91,7 @@ namespace CyreTra.UI.Views
                     _activeConversationTitle = string.Empty;
                     _taskListContainer.LoadTasks(tasks, width);
                     TryRevealAfterHistoryLoad();
-                    Logger.Info($"History loaded: {tasks.Count} card(s) — resumed after interrupted new task (issue #325)");
+                    Logger.Info($"History loaded: {tasks.Count} card(s) — resumed after interrupted new task");
                     Application.Instance.AsyncInvoke(onResumedAfterInterruption);
                     return;
                 }
