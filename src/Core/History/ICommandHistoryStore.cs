@@ -30,7 +30,7 @@ namespace CyreTra.Core.History
         /// Gets all commands for the specified session
         /// </summary>
         /// <param name="sessionId">Session ID</param>
-        /// <returns>List of commands in chronological order</returns>
+        /// <returns>List of commands, newest first</returns>
         IReadOnlyList<string> GetAllCommands(string sessionId);
         
         /// <summary>
