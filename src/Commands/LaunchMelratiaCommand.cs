@@ -128,9 +128,9 @@ namespace CyreTra.Commands
         private static async Task ExecuteAsync(Core.Client.LicenseManager licenseManager)
         {
             // Desktop mode: hand the saved document to the desktop channel.
-            var protocolSettings = MelratiaDependencyInjection.Settings;
+            var settings = MelratiaDependencyInjection.Settings;
             // Missing settings count as not using the desktop channel.
-            if (protocolSettings?.UseDesktopChannel ?? false)
+            if (settings?.UseDesktopChannel ?? false)
             {
                 DesktopMigrationNoticeView.ShowIfNeeded();
                 var desktopDocPath = RhinoDoc.ActiveDoc?.Path;
@@ -163,8 +163,8 @@ namespace CyreTra.Commands
             }
 
             // Auth is checked before the document GUID is read or any validation runs.
-            bool authedPre = await MelratiaDependencyInjection.AccountManager.IsTokenAuthedAsync();
-            if (!authedPre)
+            bool isTokenAuthed = await MelratiaDependencyInjection.AccountManager.IsTokenAuthedAsync();
+            if (!isTokenAuthed)
             {
                 Logger.Info("Not token-authed - opening account dialog (hard cutover)");
                 LicenseManagementView.ShowDialog(licenseManager);

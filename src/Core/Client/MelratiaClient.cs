@@ -156,15 +156,14 @@ namespace CyreTra.Core.Client
             _isReconnectedSession = false;
 
             string storedSessionId = fileValidation?.SessionId;
-            string vp = fileValidation?.DocumentGUID;
+            string effectiveGuid = fileValidation?.DocumentGUID;
             // The document GUID comes from validation, then from the linked-file record, and
             // otherwise a new one is stamped.
-            if (vp == null)
+            if (effectiveGuid == null)
             {
-                vp = fileValidation?.LinkedFileInfo?.DocumentGUID
+                effectiveGuid = fileValidation?.LinkedFileInfo?.DocumentGUID
                      ?? FileIntegrityManager.StampIfAbsent(null);
             }
-            string effectiveGuid = vp;
 
             // Rebind and fork are only tried when a session id is already stored.
             if (!string.IsNullOrEmpty(storedSessionId))
@@ -307,10 +306,10 @@ namespace CyreTra.Core.Client
                     throw new HttpRequestException($"Session connect returned {(int)response.StatusCode} ({response.StatusCode})");
                 }
 
-                var content2 = await response.Content.ReadAsStringAsync();
+                var responseJson = await response.Content.ReadAsStringAsync();
                 // Both fields may be null if the response lacks them; callers check the WebSocket
                 // URL or the session id.
-                var data = JsonConvert.DeserializeObject<JObject>(content2);
+                var data = JsonConvert.DeserializeObject<JObject>(responseJson);
 
                 return new SessionInfo
                 {
@@ -441,8 +440,8 @@ namespace CyreTra.Core.Client
                     return null;
                 }
 
-                var content2 = await response.Content.ReadAsStringAsync();
-                var data = JsonConvert.DeserializeObject<JObject>(content2);
+                var responseJson = await response.Content.ReadAsStringAsync();
+                var data = JsonConvert.DeserializeObject<JObject>(responseJson);
 
                 // Only SessionInfo and RebindResult are mapped; any other type parameter gets null
                 // even on success.
@@ -1347,7 +1346,7 @@ namespace CyreTra.Core.Client
                 }, TaskScheduler.Default);
             });
 
-            var prompt_run = new JObject
+            var promptMessage = new JObject
             {
                 ["type"] = MsgPrompt,
                 ["message"] = prompt,
@@ -1356,7 +1355,7 @@ namespace CyreTra.Core.Client
 
             if (isNewTask)
             {
-                prompt_run["newTask"] = true;
+                promptMessage["newTask"] = true;
             }
 
             if (images != null && images.Count > 0)
@@ -1371,17 +1370,17 @@ namespace CyreTra.Core.Client
                         ["mediaType"] = img.MediaType
                     });
                 }
-                prompt_run["images"] = imagesArray;
+                promptMessage["images"] = imagesArray;
             }
 
             if (toolResultInjection != null)
             {
-                prompt_run["toolResultInjection"] = toolResultInjection;
+                promptMessage["toolResultInjection"] = toolResultInjection;
             }
 
             // The send result is not checked; if the send fails, the task completes only through
             // cancellation, a connection fault or cleanup.
-            await SendResponseAsync(prompt_run.ToString());
+            await SendResponseAsync(promptMessage.ToString());
             Logger.Info($"→ Prompt sent" + (isNewTask ? " [newTask]" : "") + (images?.Count > 0 ? $" [+{images.Count} image(s)]" : ""));
             var result = await tcs.Task;
             return result;

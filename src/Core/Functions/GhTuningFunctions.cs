@@ -535,7 +535,7 @@ namespace CyreTra.Core.Functions
             Logger.Info("Updating Grasshopper edge...");
             try
             {
-                var rawToNode = parameters?["from_node"]?.ToString()
+                var rawFromNode = parameters?["from_node"]?.ToString()
                     ?? throw new Exception("from_node is required.");
                 var rawOldToNode = parameters?["old_to_node"]?.ToString()
                     ?? throw new Exception("old_to_node is required.");
@@ -548,13 +548,13 @@ namespace CyreTra.Core.Functions
                 var targetDoc     = Utils.ResolveTargetDocument(parameters?["document_id"]?.ToString(), ensureReady: true);
 
                 // Resolve the source port and the current target port.
-                var (_, source) = Utils.GetPort(rawToNode, fromPortRef.PortName, isInput: false, targetDoc);
+                var (_, source) = Utils.GetPort(rawFromNode, fromPortRef.PortName, isInput: false, targetDoc);
                 // Both existing ports are resolved before any change is made, so a bad reference
                 // throws with the wire still intact.
                 var (_, currentTarget) = Utils.GetPort(rawOldToNode, oldToPortRef.PortName, isInput: true, targetDoc);
 
                 if (source == null)
-                    throw new Exception($"Source port '{fromPortRef.PortName}' not found on '{rawToNode}'.");
+                    throw new Exception($"Source port '{fromPortRef.PortName}' not found on '{rawFromNode}'.");
                 if (currentTarget == null)
                     throw new Exception($"Current target port '{oldToPortRef.PortName}' not found on '{rawOldToNode}'.");
 
@@ -564,7 +564,7 @@ namespace CyreTra.Core.Functions
 
                 var newEdge = new GhEdge
                 {
-                    FromNode = rawToNode,
+                    FromNode = rawFromNode,
                     From = fromPortRef,
                     ToNode = rawNewToNode,
                     To = newToPortRef

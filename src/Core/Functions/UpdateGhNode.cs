@@ -83,12 +83,12 @@ namespace CyreTra.Core.Functions
             }
             // ApplyData returns the names of the fields it could not apply. An empty list means
             // every field was handled.
-            List<string> applied = GhNodeFactory.ApplyData(obj, data);
-            if (applied.Count > 0)
+            List<string> unappliedFields = GhNodeFactory.ApplyData(obj, data);
+            if (unappliedFields.Count > 0)
             {
                 throw new Exception(
                     $"Node type '{obj.GetType().Name}' has no native handler for data " +
-                    $"field(s): {string.Join(", ", applied)}. Supported fields: slider " +
+                    $"field(s): {string.Join(", ", unappliedFields)}. Supported fields: slider " +
                     $"(min/max/value/name/nickname), panel (text), toggle (value). For a Button use " +
                     $"trigger_gh_button; for script source use set_gh_script_code; for ports use " +
                     $"set_gh_node_ports.");

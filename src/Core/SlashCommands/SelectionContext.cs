@@ -54,9 +54,9 @@ namespace CyreTra.Core.SlashCommands
             {
                 // This is a safe way to take the single entry, because the count was just checked
                 // to be one.
-                var typeEntry = TypeCounts.GetEnumerator();
-                typeEntry.MoveNext();
-                return $"Selected {TotalCount} {typeEntry.Current.Key}(s)";
+                var enumerator = TypeCounts.GetEnumerator();
+                enumerator.MoveNext();
+                return $"Selected {TotalCount} {enumerator.Current.Key}(s)";
             }
 
             var parts = new List<string>();

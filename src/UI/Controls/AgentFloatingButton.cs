@@ -365,8 +365,8 @@ public class AgentFloatingButton : Form
             // The hover image also stands for the stopping state, so the button keeps its pressed
             // look after the mouse leaves; if the stop images failed to load the logo is drawn
             // instead.
-            var state = _isStopping || _isHovering ? _stopHoverImage : _stopImage;
-            imageToDraw = state ?? _logoImage;
+            var stopImage = _isStopping || _isHovering ? _stopHoverImage : _stopImage;
+            imageToDraw = stopImage ?? _logoImage;
         }
 
         if (imageToDraw != null)

@@ -56,13 +56,13 @@ namespace CyreTra.UI.Helpers
                         var visibilityType = verticalProperty.PropertyType;
                         
                         // Create the enum value with number 2
-                        var disabledValue = Enum.ToObject(visibilityType, 2);
+                        var hiddenValue = Enum.ToObject(visibilityType, 2);
                         
                         // Set both properties
-                        verticalProperty.SetValue(scrollViewer, disabledValue);
+                        verticalProperty.SetValue(scrollViewer, hiddenValue);
                         // The same enum value goes to both bars; its meaning depends on the native
                         // enum's numbering, not on Eto.
-                        horizontalProperty.SetValue(scrollViewer, disabledValue);
+                        horizontalProperty.SetValue(scrollViewer, hiddenValue);
                     }
                 }
                 catch (Exception ex)

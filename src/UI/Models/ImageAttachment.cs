@@ -177,8 +177,8 @@ namespace CyreTra.UI.Models
                 });
 
                 // Create bitmap and calculate dimensions (synchronous - Eto.Drawing.Bitmap is not thread-safe)
-                using (var originalImage = new MemoryStream(fileBytes))
-                using (var bitmap = new Bitmap(originalImage))
+                using (var imageStream = new MemoryStream(fileBytes))
+                using (var bitmap = new Bitmap(imageStream))
                 {
                     // Store original dimensions
                     attachment.OriginalDimensions = new Size(bitmap.Width, bitmap.Height);

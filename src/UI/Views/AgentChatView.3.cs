@@ -410,16 +410,16 @@ namespace CyreTra.UI.Views
             // Swap New Task button icons when entering or leaving CollapsedResultMode.
             if (_newTaskBtn != null)
             {
-                // The icon was filled before this call unless the last mode was
+                // The icon was hollow before this call unless the last mode was
                 // CollapsedResultMode and no collapsed follow-up was active. Comparing it with the
                 // wanted state means UpdateIcons runs only on a real change, not on every state
                 // application.
-                var wasFilled = _previousCollapsedFollowUp || _previousMode != ChatInputMode.CollapsedResultMode;
-                var wantFilled = mode != ChatInputMode.CollapsedResultMode;
+                var wasHollow = _previousCollapsedFollowUp || _previousMode != ChatInputMode.CollapsedResultMode;
+                var wantHollow = mode != ChatInputMode.CollapsedResultMode;
 
-                if (wantFilled != wasFilled)
+                if (wantHollow != wasHollow)
                 {
-                    if (wantFilled)
+                    if (wantHollow)
                     {
                         _newTaskBtn.UpdateIcons(
                             "Melratia.Assets.Images.AgentChat.new task-hollow-default.svg",

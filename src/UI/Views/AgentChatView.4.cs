@@ -469,10 +469,10 @@ public partial class AgentChatView
         // If the agent ended with an error (LimitReached, General, etc.), the collapsed view
         // shows a truncated single line which hides the full error message. Force-expand so the
         // user can read it.
-        var lastReasoning = _activeConversation.LastOrDefault();
-        // If the conversation is empty, lastReasoning is null, and null compared to None gives
+        var lastMessage = _activeConversation.LastOrDefault();
+        // If the conversation is empty, lastMessage is null, and null compared to None gives
         // true. An empty conversation therefore counts as ending with an error.
-        bool endedWithError = lastReasoning?.InterruptionType != InterruptionType.None;
+        bool endedWithError = lastMessage?.InterruptionType != InterruptionType.None;
         Logger.Info($"ExitWaitingMode: mode={_windowMode} hasAgentDirect={endedWithDirectResponse} endedWithError={endedWithError} msgCount={_activeConversation.Count}");
         // Force-expanding only happens from the collapsed view. Other modes go back to the input
         // mode that was active before waiting.

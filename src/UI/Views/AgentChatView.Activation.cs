@@ -380,14 +380,14 @@ namespace CyreTra.UI.Views
         {
             // The expanded window has a 9 pixel inset that the collapsed one lacks.
             int modeOffset = _windowMode == ChatWindowMode.Expanded ? 9 : 0;
-            int inputBoxHeight = TaskCardHeight;
-            int inputBoxTop = ClientSize.Height - modeOffset - inputBoxHeight;
+            int bottomRegionHeight = TaskCardHeight;
+            int bottomRegionTop = ClientSize.Height - modeOffset - bottomRegionHeight;
 
             int buttonX = 36;
-            int buttonOffsetY = inputBoxHeight - 18 - 16;
+            int buttonOffsetY = bottomRegionHeight - 18 - 16;
 
             int popupX = modeOffset + buttonX;
-            int buttonY = inputBoxTop + buttonOffsetY;
+            int buttonY = bottomRegionTop + buttonOffsetY;
 
             // Clamp to window width
             popupX = Math.Min(popupX, ClientSize.Width - PopupWidth);

@@ -226,7 +226,7 @@ namespace CyreTra.UI.Views
         /// </summary>
         private bool _isNewTask = false;         // maps to POST /api/task
         private string _previousLocalTaskId;
-        private bool _previousCollapsedFollowUp;   // track von/voff transitions
+        private bool _previousCollapsedFollowUp;   // whether the last bottom-region pass was a collapsed follow-up
         private ChatInputMode _previousMode;     // track input text/mode changes
         private bool _isFollowUpMode = false;    // maps to PATCH /api/task/{id}
         /// <summary>

@@ -80,7 +80,7 @@ namespace CyreTra.UI.Views
                 ThreeState = false,
                 Checked = false
             };
-            var dontrAskCaption = new Label
+            var dontAskCaption = new Label
             {
                 Text = "Don't ask again for this file",
                 Font = MelratiaTheme.GetFontRegular(10),
@@ -96,7 +96,7 @@ namespace CyreTra.UI.Views
                 Spacing = 6,
                 VerticalContentAlignment = VerticalAlignment.Center,
                 Size = new Size(stackWidth, ButtonHeight),
-                Items = { _dontAskCheckBox, dontrAskCaption }
+                Items = { _dontAskCheckBox, dontAskCaption }
             };
             _layout.Add(stack, LeftMargin, allowY);
 

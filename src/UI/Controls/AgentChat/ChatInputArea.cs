@@ -422,14 +422,14 @@ namespace CyreTra.UI.Controls.AgentChat
                 // Still notify height change so the field can resize
                 if (!_suppressHeightChange)
                 {
-                    int desiredKeys = CalculateDesiredHeight();
+                    int desiredHeight = CalculateDesiredHeight();
                     // Height events fire only when the value differs from the last one sent, so
                     // repeated keystrokes on the same line raise no event. The placeholder paths
                     // invoke the handler directly and do not update this field.
-                    if (desiredKeys != _lastFiredDesiredHeight)
+                    if (desiredHeight != _lastFiredDesiredHeight)
                     {
-                        _lastFiredDesiredHeight = desiredKeys;
-                        HeightChangeRequested?.Invoke(this, desiredKeys);
+                        _lastFiredDesiredHeight = desiredHeight;
+                        HeightChangeRequested?.Invoke(this, desiredHeight);
                     }
                 }
 

@@ -200,40 +200,40 @@ namespace CyreTra.UI.Controls.AgentChat
         {
             base.OnMouseMove(e);
 
-            bool isOverImage = false;
+            bool isOverClickable = false;
             foreach (var (bounds, _, _) in _imageHitAreas)
             {
                 if (bounds.Contains(e.Location))
                 {
-                    isOverImage = true;
+                    isOverClickable = true;
                     break;
                 }
             }
             // Images, scripts and links all count as clickable; the flag is reused for all three.
-            if (!isOverImage)
+            if (!isOverClickable)
             {
                 // Script preview (Grasshopper, CSharp) or Markdown link: show pointer
                 foreach (var (bounds, _, _) in _scriptHitAreas)
                 {
                     if (bounds.Contains(e.Location))
                     {
-                        isOverImage = true;
+                        isOverClickable = true;
                         break;
                     }
                 }
-                if (!isOverImage)
+                if (!isOverClickable)
                 {
                     foreach (var (bounds, _) in _linkHitAreas)
                     {
                         if (bounds.Contains(e.Location))
                         {
-                            isOverImage = true;
+                            isOverClickable = true;
                             break;
                         }
                     }
                 }
             }
-            Cursor = isOverImage ? Cursors.Pointer : Cursors.Default;
+            Cursor = isOverClickable ? Cursors.Pointer : Cursors.Default;
         }
 
         protected override void OnMouseDown(MouseEventArgs e)

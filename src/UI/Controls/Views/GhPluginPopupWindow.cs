@@ -289,14 +289,14 @@ public class GhPluginPopupWindow : Form
         if (maxOffset <= 0)
             return;
         var totalContentHeight = _items.Count * ItemHeight;
-        const int barX = MenuPadding;
+        const int barTop = MenuPadding;
         var barHeight = _viewportHeight;
         // The thumb is proportional to the visible share with a minimum of 20px. For example, 220
         // / 352 × 220 = 137.
         var thumbHeight = Math.Max(20, (int)((float)_viewportHeight / totalContentHeight * barHeight));
-        // This starts from barX, which equals MenuPadding, the same top used for the viewport. For
+        // This starts from barTop, which equals MenuPadding, the same top used for the viewport. For
         // example, offset 66 of 132 with a 220 bar and 137 thumb gives 8 + 41 = 49.
-        var thumbY = barX + (int)((float)_scrollOffset / maxOffset * (barHeight - thumbHeight));
+        var thumbY = barTop + (int)((float)_scrollOffset / maxOffset * (barHeight - thumbHeight));
         var thumbX = PopupWidth - MenuPadding - ScrollbarWidth;
         var thumbRect = new RectangleF(thumbX, thumbY, ScrollbarWidth, thumbHeight);
         using (var path = GraphicsPathHelper.CreateRoundedRect(thumbRect, ScrollbarWidth / 2f))
