@@ -166,7 +166,7 @@ namespace CyreTra.Commands
             bool isTokenAuthed = await MelratiaDependencyInjection.AccountManager.IsTokenAuthedAsync();
             if (!isTokenAuthed)
             {
-                Logger.Info("Not token-authed - opening account dialog (hard cutover)");
+                Logger.Info("Not token-authed - opening account dialog");
                 LicenseManagementView.ShowDialog(licenseManager);
                 return;
             }

@@ -23,11 +23,11 @@ namespace CyreTra.UI.Helpers
         /// 2. Disables Bordered and Bezeled so no native border is drawn either
         ///
         /// Call this in your form's OnPreLoad override AFTER the window is
-        /// created, using Dispatcher.InvokeAsync if necessary to ensure the
+        /// created, using Application.Instance.AsyncInvoke if necessary to ensure the
         /// native handler is fully initialized.
         ///
         /// Example usage in OnPreLoad:
-        ///   Dispatcher.UIThread.InvokeAsync(() => {
+        ///   Application.Instance.AsyncInvoke(() => {
         ///       MacTextBoxHelper.ConfigureForMac(_promptTextBox);
         ///   });
         /// </summary>

@@ -243,7 +243,7 @@ namespace CyreTra.UI.Helpers
         ///
         /// NOTE: Do NOT call this in OnLoadComplete — the native NSWindow is not
         /// fully initialized at that point, and calling MakeKeyWindow would fail
-        /// (window not yet shown). Use Eto's Dispatcher.UIThread.InvokeAsync in OnShown
+        /// (window not yet shown). Use Eto's Application.Instance.AsyncInvoke in OnShown
         /// instead, following the repo pattern established for focusing text boxes.
         /// </summary>
         public static void MakeKeyWindow(Form form)

@@ -15,7 +15,6 @@ using SmartSelectionContextMenu = CyreTra.UI.Controls.Views.SmartSelectionContex
 using CyreTra.UI.Models;
 using RhinoView = Rhino.Display.RhinoView;
 using CyreTra.Core.GrasshopperCapabilities;
-using DotEtoRhino = CyreTra.UI.Views.Base;
 using CyreTra.Core.SlashCommands;
 using CyreTra.Core.SlashCommands.Commands;
 

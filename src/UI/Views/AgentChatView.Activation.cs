@@ -665,7 +665,7 @@ namespace CyreTra.UI.Views
 
                 Logger.Warning($"{feedbackTitle} {feedbackDescription}");
 
-                // UX-011: In-chat feedback card
+                // In-chat feedback card
                 var feedbackMsg = AddAgentMessage(feedbackTitle, MessageRole.AgentDirect, false);
                 feedbackMsg.SecondaryContent = feedbackDescription;
                 RefreshConversationArea();
@@ -706,7 +706,7 @@ namespace CyreTra.UI.Views
                 {
                     Logger.Success(result.Message);
 
-                    // UX-070: Store selection context for next prompt injection
+                    // Store selection context for next prompt injection
                     if (result.Data is SlashCmd.SelectionContext selCtx)
                     {
                         _currentSelectionContext = selCtx;
@@ -726,7 +726,7 @@ namespace CyreTra.UI.Views
                 }
                 else
                 {
-                    // UX-056b: Don't show user-cancel as an error
+                    // Don't show user-cancel as an error
                     if (result.ErrorCode == "CANCELLED")
                     {
                         Logger.Info(result.Message);

@@ -347,7 +347,7 @@ namespace CyreTra.UI.Views
             _historyNavigator = new HistoryNavigator(CommandHistoryStore.Instance);
             _historyNavigator.RefreshHistory(CurrentChatSessionId);
             
-            // Subscribe to Rhino object selection events for state transitions (UI-1.1-UI-1.7)
+            // Subscribe to Rhino object selection events for state transitions
             RhinoEventManager.Instance.ObjectsSelected += OnRhinoObjectsSelected;
             RhinoEventManager.Instance.ObjectsDeselected += OnRhinoObjectsDeselected;
             RhinoEventManager.Instance.AllObjectsDeselected += OnRhinoAllObjectsDeselected;
@@ -371,7 +371,7 @@ namespace CyreTra.UI.Views
 
             _background.MouseDown += OnBackgroundMouseDown;
             
-            // API-6.9-6.11: Subscribe to connection-restored events to refresh history
+            // Subscribe to connection-restored events to refresh history
             MelratiaDependencyInjection.ConnectionManager.StatusChanged += OnConnectionStatusChangedForHistory;
 
             // Capture reconnect state BEFORE LoadHistoryIfNeeded consumes the flag
