@@ -359,9 +359,8 @@ namespace CyreTra.Core.Client
 
             // This path logs and returns null for any failure, so session creation never throws a
             // transport error of its own.
-            var result = await SendSessionRequestAsync<SessionInfo>(
+            return await SendSessionRequestAsync<SessionInfo>(
                 "/api/sessions/create", HttpMethod.Post, requestBody, logError: true);
-            return result;
         }
 
         private async Task<RebindResult> RebindSessionAsync(string sid, string newFilePath, string reason, string documentGuid = null)
@@ -1382,8 +1381,7 @@ namespace CyreTra.Core.Client
             // cancellation, a connection fault or cleanup.
             await SendResponseAsync(promptMessage.ToString());
             Logger.Info($"→ Prompt sent" + (isNewTask ? " [newTask]" : "") + (images?.Count > 0 ? $" [+{images.Count} image(s)]" : ""));
-            var result = await tcs.Task;
-            return result;
+            return await tcs.Task;
         }
 
         private async Task<bool> SendToolResultAsync(CadToolResult result)
@@ -1521,8 +1519,7 @@ namespace CyreTra.Core.Client
                         // Preserve full script code for execute_rhino_script tools
                         if (toolName == "execute_rhino_script")
                         {
-                            var paramsObj = toolParams;
-                            info.ScriptCode = paramsObj?["code"]?.ToString();
+                            info.ScriptCode = toolParams?["code"]?.ToString();
                         }
                         break;
 

@@ -36,10 +36,9 @@ namespace CyreTra.Core.Functions
                 {
                     for (int i = 0; i < edgesArr.Count; i++)
                     {
-                        JObject spec;
                         // Items that are not objects are logged as errors by index and never stop
                         // the loop.
-                        if (!(edgesArr[i] is JObject o))
+                        if (!(edgesArr[i] is JObject spec))
                         {
                             applied.Add(new JObject
                             {
@@ -50,7 +49,6 @@ namespace CyreTra.Core.Functions
                             failed++;
                             continue;
                         }
-                        spec = o;
 
                         try
                         {

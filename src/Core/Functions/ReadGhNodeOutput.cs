@@ -206,9 +206,8 @@ namespace CyreTra.Core.Functions
             {
                 // IGH_Structure doesn't expose a typed indexer; get_Branch returns
                 // the raw list and each element is an IGH_Goo.
-                var list = p.VolatileData.get_Branch(path) as IList;
-                // A branch that is not an IList is skipped and does not appear in the branches
-                // list.
+                var list = p.VolatileData.get_Branch(path);
+                // A missing branch is skipped and does not appear in the branches list.
                 if (list == null) continue;
 
                 var values = new JArray();

@@ -47,7 +47,7 @@ namespace CyreTra.UI.Helpers
                 {
                     var primaryScreen = Eto.Forms.Screen.PrimaryScreen;
                     if (primaryScreen != null)
-                        pixelSize = (float)primaryScreen.LogicalPixelSize;
+                        pixelSize = primaryScreen.LogicalPixelSize;
                 }
                 catch { }
 
@@ -80,7 +80,7 @@ namespace CyreTra.UI.Helpers
                 {
                     // This reads the screen again without a null check; a failure leaves the scale
                     // at 1.
-                    renderScale = (float)Eto.Forms.Screen.PrimaryScreen.LogicalPixelSize;                   
+                    renderScale = Eto.Forms.Screen.PrimaryScreen.LogicalPixelSize;                   
                 }
                 catch { }
                 // Rounded up, so 150% scaling renders at 2x: a 16x16 icon becomes a 32x32 bitmap,

@@ -26,10 +26,8 @@ namespace CyreTra.UI.Helpers
                 // lacks these members, so every failure is caught and logged.
                 try
                 {
-                    var control = scrollable.ControlObject;
-                    
                     // For Windows platforms, try to access ScrollViewer properties directly
-                    dynamic dynControl = control;
+                    dynamic dynControl = scrollable.ControlObject;
                     
                     // Either missing piece ends the method quietly, leaving only the
                     // ExpandContentWidth setting in force.

@@ -188,8 +188,7 @@ namespace CyreTra.UI.Models
                     var scaleSize = CalculateScaledSize(bitmap.Width, bitmap.Height, ThumbnailSize);
                     using (var scaled = ScaleBitmap(bitmap, scaleSize.Width, scaleSize.Height))
                     {
-                        var cropped = CropBitmap(scaled, ThumbnailSize, ThumbnailSize);
-                        attachment.ThumbnailBitmap = cropped;
+                        attachment.ThumbnailBitmap = CropBitmap(scaled, ThumbnailSize, ThumbnailSize);
                         attachment.ThumbnailDimensions = new Size(ThumbnailSize, ThumbnailSize);
                     }
                 }

@@ -164,8 +164,7 @@ public partial class AgentChatView
         }
 
         // Get connection and send prompt via streaming
-        var connection = MelratiaDependencyInjection.ConnectionManager.ActiveConnection;
-        var melratiaClient = connection as MelratiaClient;
+        var melratiaClient = MelratiaDependencyInjection.ConnectionManager.ActiveConnection as MelratiaClient;
         // This check returns before any stream subscription exists, so ExitWaitingMode is the only
         // teardown needed on this path.
         if (melratiaClient == null || !melratiaClient.IsConnected)

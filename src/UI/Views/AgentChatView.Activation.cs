@@ -190,14 +190,13 @@ namespace CyreTra.UI.Views
             string resultJson;
             try
             {
-                var result = MelratiaDependencyInjection.ToolExecutor.ProcessTool(
+                resultJson = MelratiaDependencyInjection.ToolExecutor.ProcessTool(
                     new Newtonsoft.Json.Linq.JObject
                     {
                         ["type"] = "execute_rhino_script",
                         ["params"] = args
                     },
                     "agent");
-                resultJson = result;
             }
             catch (Exception ex)
             {
@@ -345,8 +344,7 @@ namespace CyreTra.UI.Views
             {
                 // Opening from text input - position at text cursor location
                 int padding = 16;
-                int popupWidth = PopupWidth;
-                int textOffsetX = CalculatePopupX(padding, popupWidth);
+                int textOffsetX = CalculatePopupX(padding, PopupWidth);
                 // The popup sits directly above the input box, so its top is the box top minus the
                 // popup height.
                 int popupY = _inputBoxAbsoluteY - popupHeight;

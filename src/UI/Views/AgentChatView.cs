@@ -840,14 +840,13 @@ namespace CyreTra.UI.Views
             {
                 // Expanded + WaitingMode: unified scrollable area (replaces _innerContainer)
                 const int outerBorderTop = 36;
-                const int innerContainerH = InnerContainerBaseHeight;
                 var hasMessages = _activeConversation != null && _activeConversation.Count > 0;
                 var titleH = hasMessages ? 51 : 0;
                 var taskListH = CalculateTaskListHeight();
                 var convH = CalculateConversationViewportHeight();
                 // In WaitingMode the inner card is replaced by the fixed 102 base height, so input
                 // height plays no part.
-                var totalInner = outerBorderTop + taskListH + titleH + convH + innerContainerH;
+                var totalInner = outerBorderTop + taskListH + titleH + convH + InnerContainerBaseHeight;
                 return Math.Min(totalInner, MaxOuterWindowHeight);
             }
             else
@@ -873,14 +872,12 @@ namespace CyreTra.UI.Views
                             // 40 - 5 + 6 + 32 + 22 + 6 = 137. The -5 pulls the animation up under
                             // the tool text; the two 6s are the gaps above the animation and below
                             // the button area.
-                            var height = outerBorderTop + toolHeight - 5 + 6 + LottieAnimationSize + forcedContentGap + 6;
-                            return height;
+                            return outerBorderTop + toolHeight - 5 + 6 + LottieAnimationSize + forcedContentGap + 6;
                         }
                         // No completed tool yet, so only the animation row: 36 + 6 + 32 + 22 + 6 =
                         // 102. In WaitingMode this may be lower than MinDialogHeight, because that
                         // floor is skipped.
-                        var thinkingOnlyHeight = outerBorderTop + 6 + LottieAnimationSize + forcedContentGap + 6;
-                        return thinkingOnlyHeight;
+                        return outerBorderTop + 6 + LottieAnimationSize + forcedContentGap + 6;
                     }
                     else
                     {
@@ -889,8 +886,7 @@ namespace CyreTra.UI.Views
                         // Plain tool-call streaming has no animation row. The 80 floor keeps the
                         // stop button visible while the area is still empty (36 + 0 + 24 = 60
                         // would be too small).
-                        var height = Math.Max(80, outerBorderTop + areaHeight + ConversationBottomGap);
-                        return height;
+                        return Math.Max(80, outerBorderTop + areaHeight + ConversationBottomGap);
                     }
                 }
                 else if (isResultMode)
@@ -933,8 +929,7 @@ namespace CyreTra.UI.Views
         private int CalculateConversationViewportHeight()
         {
             // Use content height directly — no cap, window grows to fit
-            var height = _conversationArea?.ContentHeightForLayout ?? 60;
-            return height;
+            return _conversationArea?.ContentHeightForLayout ?? 60;
         }
         
         /// <summary>

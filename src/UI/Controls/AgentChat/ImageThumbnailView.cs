@@ -67,8 +67,7 @@ namespace CyreTra.UI.Controls.AgentChat
             // overlay if any.
             if (_attachment?.ThumbnailBitmap != null)
             {
-                var bitmap = (Image)_attachment.ThumbnailBitmap;
-                e.Graphics.DrawImage(bitmap, 0, 0, Width, Height);
+                e.Graphics.DrawImage(_attachment.ThumbnailBitmap, 0, 0, Width, Height);
             }
             
             if (_isHovered)

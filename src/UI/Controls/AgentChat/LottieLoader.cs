@@ -32,7 +32,7 @@ namespace CyreTra.UI.Controls.AgentChat
             // around the animation.
             _bgHex = $"#{bg.Rb:X2}{bg.Gb:X2}{bg.Bb:X2}";
 
-            Size = new Size((int)Math.Ceiling((double)size), (int)Math.Ceiling((double)size));
+            Size = new Size(size, size);
             BackgroundColor = bg;
             // Stays hidden until both a show request exists and the page has loaded, avoiding a
             // blank white frame.
@@ -60,8 +60,7 @@ namespace CyreTra.UI.Controls.AgentChat
                 }
             };
 
-            var html = BuildHtml(jsonContent);
-            LoadHtml(html);
+            LoadHtml(BuildHtml(jsonContent));
         }
 
         /// <summary>

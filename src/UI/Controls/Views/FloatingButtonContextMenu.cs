@@ -318,8 +318,7 @@ namespace CyreTra.UI.Controls.Views
                     ToggleAutoStart();
                     break;
                 case "Collapse all task cards":
-                    var chatWindow = AgentFloatingButton.ActiveChatWindow;
-                    chatWindow?.CollapseAllTaskCards();
+                    AgentFloatingButton.ActiveChatWindow?.CollapseAllTaskCards();
                     break;
                 case "Contact support":
                     OpenContactSupportDialog();
@@ -477,7 +476,7 @@ namespace CyreTra.UI.Controls.Views
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
-            (Content as Widget)?.Dispose();
+            Content?.Dispose();
         }
     }
 }

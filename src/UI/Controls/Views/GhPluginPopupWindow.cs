@@ -223,8 +223,7 @@ public class GhPluginPopupWindow : Form
             const string info = "No plug-ins installed — open Grasshopper";
             var infoSize = g.MeasureString(infoFont, info);
             const int x = 16;
-            const int rowH = ItemHeight;
-            var y = MenuPadding + (rowH - infoSize.Height) / 2f;
+            var y = MenuPadding + (ItemHeight - infoSize.Height) / 2f;
             g.DrawText(infoFont, MelratiaTheme.MelratiaFontMediumColor, x, y, info);
             return;
         }

@@ -137,8 +137,7 @@ public class AttachmentButton : Drawable
         var result = openFileDialog.ShowDialog(parentForPanel);
         if (result == DialogResult.Ok)
         {
-            var filePath = openFileDialog.FileName;
-            OnFileSelected(filePath);
+            OnFileSelected(openFileDialog.FileName);
         }
     }
 
