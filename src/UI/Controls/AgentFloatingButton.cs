@@ -381,14 +381,14 @@ public class AgentFloatingButton : Form
     {
         try
         {
-            _logoImage = ImageHelper.LoadSvgImage("Melratia.Assets.Images.Branding.MelratiaLogo.svg", 40, 40);
-            _logoIcon = ImageHelper.LoadSvgIcon("Melratia.Assets.Images.Branding.MelratiaLogo.svg", 40);
+            _logoImage = ImageHelper.LoadSvgImage("Melratia.Assets.Images.Branding.MelratiaLogo.svg", LogoSize, LogoSize);
+            _logoIcon = ImageHelper.LoadSvgIcon("Melratia.Assets.Images.Branding.MelratiaLogo.svg", LogoSize);
 
-            _stopImage = ImageHelper.LoadSvgImage("Melratia.Assets.Images.AgentChat.stop_task_round_default.svg", 40, 40);
-            _stopIcon = ImageHelper.LoadSvgIcon("Melratia.Assets.Images.AgentChat.stop_task_round_default.svg", 40);
+            _stopImage = ImageHelper.LoadSvgImage("Melratia.Assets.Images.AgentChat.stop_task_round_default.svg", ButtonSize, ButtonSize);
+            _stopIcon = ImageHelper.LoadSvgIcon("Melratia.Assets.Images.AgentChat.stop_task_round_default.svg", ButtonSize);
 
-            _stopHoverImage = ImageHelper.LoadSvgImage("Melratia.Assets.Images.AgentChat.stop_task_round_hover.svg", 40, 40);
-            _stopHoverIcon = ImageHelper.LoadSvgIcon("Melratia.Assets.Images.AgentChat.stop_task_round_hover.svg", 40);
+            _stopHoverImage = ImageHelper.LoadSvgImage("Melratia.Assets.Images.AgentChat.stop_task_round_hover.svg", ButtonSize, ButtonSize);
+            _stopHoverIcon = ImageHelper.LoadSvgIcon("Melratia.Assets.Images.AgentChat.stop_task_round_hover.svg", ButtonSize);
         }
         catch (Exception)
         {

@@ -369,7 +369,7 @@ namespace CyreTra.UI.Views
                 bool showCollapsedMessages = !isExpanded
                     && (isCollapsedResult || (isCollapsedWaiting && !isCollapsedBusyPhase) || hasCompletedTool);
 
-                int outerMargin = isExpanded ? 9 : 0;
+                int outerMargin = isExpanded ? DualLayerInset : 0;
                 int titleBlockHeight = isExpanded && hasConversation ? 51 : 0;
 
                 // 展开模式：计算对话滚动区域高度
@@ -404,7 +404,7 @@ namespace CyreTra.UI.Views
                     int innerWidth = ClientSize.Width - 18;
                     int innerHeight = ClientSize.Height - contentTop - 9;
                     _innerContainer.Size = new Eto.Drawing.Size(innerWidth, innerHeight);
-                    _layout.Move(_innerContainer, 9, contentTop);
+                    _layout.Move(_innerContainer, DualLayerInset, contentTop);
                 }
 
                 // 收起模式：消息区域
@@ -498,15 +498,15 @@ namespace CyreTra.UI.Views
 
                 if (isCollapsedResult)
                 {
-                    int followUpX = bottomWidth - 81 - 9;
+                    int followUpX = bottomWidth - FollowUpButtonWidth - 9;
                     _bottomRegion.Move(_followUpBtn, followUpX, buttonY);
-                    int newTaskX = followUpX - 9 - 81;
+                    int newTaskX = followUpX - 9 - NewTaskButtonWidth;
                     _bottomRegion.Move(_newTaskBtn, newTaskX, buttonY);
                 }
                 else if (showNewTaskBesideSend)
                 {
                     _bottomRegion.Move(_sendBtn, sendButtonX, buttonY);
-                    int newTaskX = sendButtonX - 9 - 81;
+                    int newTaskX = sendButtonX - 9 - NewTaskButtonWidth;
                     _bottomRegion.Move(_newTaskBtn, newTaskX, buttonY);
                     // Controls that should not show are moved to negative coordinates outside the
                     // region instead of being hidden; the same pattern is used for the indicators
@@ -516,7 +516,7 @@ namespace CyreTra.UI.Views
                 else
                 {
                     _bottomRegion.Move(_followUpBtn, -81, -27);
-                    int newTaskX = sendButtonX - 9 - 81;
+                    int newTaskX = sendButtonX - 9 - NewTaskButtonWidth;
                     _bottomRegion.Move(_newTaskBtn, newTaskX, buttonY);
                 }
 
@@ -981,7 +981,7 @@ namespace CyreTra.UI.Views
             }
 
             // 按钮在底部区域的左下角，弹出框出现在其正上方
-            int inputMarginX = _windowMode == ChatWindowMode.Expanded ? 9 : 0;
+            int inputMarginX = _windowMode == ChatWindowMode.Expanded ? DualLayerInset : 0;
             int buttonX = inputMarginX + 16;
             // This mirrors the bottom-left tool button position used in layout, so the menu
             // appears directly above the button.

@@ -616,7 +616,7 @@ namespace CyreTra.UI.Views
             _newTaskBtn = new ImageBasedButton(
                 "Melratia.Assets.Images.AgentChat.new task-hollow-default.svg",
                 "Melratia.Assets.Images.AgentChat.new task-hollow-hover.svg",
-                81,
+                NewTaskButtonWidth,
                 WaitingModeBottomPadding);
             _newTaskBtn.Clicked += OnNewTaskButtonClicked;
             _newTaskBtn.Visible = false;
@@ -624,7 +624,7 @@ namespace CyreTra.UI.Views
             // Follow up button
             _followUpBtn = new ImageBasedButton("Melratia.Assets.Images.AgentChat.follow up-default.svg",
                                                  "Melratia.Assets.Images.AgentChat.follow up-hover.svg",
-                                                 81,
+                                                 FollowUpButtonWidth,
                                                  WaitingModeBottomPadding);
             _followUpBtn.Clicked += OnFollowUpButtonClicked;
             _followUpBtn.Visible = false;
@@ -680,7 +680,7 @@ namespace CyreTra.UI.Views
                 "Melratia.Assets.Animations.MELRATIA loading animation.json");
             _compactingAnimationJson = MelratiaTheme.LoadAnimationJson(
                 "Melratia.Assets.Animations.MELRATIA compacting animation.json");
-            _lottieLoader = new LottieLoader(_loadingAnimationJson, 32);
+            _lottieLoader = new LottieLoader(_loadingAnimationJson, LottieAnimationSize);
             _lottieLoader.Visible = false;
             _lottieLoader.OnLoopCompleted += HandleLottieLoopCompleted;
             _thinkingElapsedLabel = new Label

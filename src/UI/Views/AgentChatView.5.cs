@@ -488,11 +488,11 @@ namespace CyreTra.UI.Views
             _innerContainer.MouseDown += OnInnerContainerMouseDown;
 
             // Add inner container to layout at position (9, 9)
-            _layout.Add(_innerContainer, 9, 9);
+            _layout.Add(_innerContainer, DualLayerInset, DualLayerInset);
 
             // Initialize animation timer (17ms for 60fps)
             _animationTimer = new UITimer();
-            _animationTimer.Interval = 17.0 / 1000.0;
+            _animationTimer.Interval = AnimationFrameMs / 1000.0;
             _animationTimer.Elapsed += OnAnimationTick;
         }
 
@@ -702,7 +702,7 @@ namespace CyreTra.UI.Views
             var elapsed = (DateTime.Now - _animationStartTime).TotalMilliseconds;
             // The fade always lasts 200 ms regardless of tick timing; the progress is capped at 1
             // so the opacity never overshoots.
-            var progress = Math.Min((float)elapsed / 200f, 1.0f);
+            var progress = Math.Min((float)elapsed / AnimationDurationMs, 1.0f);
 
             // Determine opacity direction based on target
             // If target is 1.0f (expand), we're fading IN: use progress directly
@@ -802,7 +802,7 @@ namespace CyreTra.UI.Views
                     // While a history load is still running the hide is extended, up to three more
                     // waits of FileSwitchRevealTimeout (32 seconds in total at 8 s each); after
                     // that the view is revealed regardless.
-                    if (_historyLoadStarted && _hiddenForFileSwitch && attempt < 3)
+                    if (_historyLoadStarted && _hiddenForFileSwitch && attempt < MaxFileSwitchRevealExtensions)
                     {
                         ScheduleFileSwitchRevealTimeout(attempt + 1);
                         return;

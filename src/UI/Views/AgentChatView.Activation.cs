@@ -377,7 +377,7 @@ namespace CyreTra.UI.Views
         private Point CalculateSlashButtonPopupPosition(int popupHeight)
         {
             // The expanded window has a 9 pixel inset that the collapsed one lacks.
-            int modeOffset = _windowMode == ChatWindowMode.Expanded ? 9 : 0;
+            int modeOffset = _windowMode == ChatWindowMode.Expanded ? DualLayerInset : 0;
             int bottomRegionHeight = TaskCardHeight;
             int bottomRegionTop = ClientSize.Height - modeOffset - bottomRegionHeight;
 

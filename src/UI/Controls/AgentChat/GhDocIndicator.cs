@@ -25,7 +25,7 @@ namespace CyreTra.UI.Controls.AgentChat
         /// <summary>
         /// Starts equal to EmptyStateText so the label reads correctly before DocName is ever set.
         /// </summary>
-        private string _docName = "No GH doc";
+        private string _docName = EmptyStateText;
         private readonly Drawable _labelDrawable;
         #endregion
         #region Properties

@@ -84,7 +84,7 @@ namespace CyreTra.UI.Controls.AgentChat
                     // 24) / 2 = 18.
                     int x = (Width - TrashIconSize) / 2;
                     int y = (Height - TrashIconSize) / 2;
-                    e.Graphics.DrawImage(_trashIcon, x, y, 24, 24);
+                    e.Graphics.DrawImage(_trashIcon, x, y, TrashIconSize, TrashIconSize);
                 }
             }
         }

@@ -83,7 +83,7 @@ namespace CyreTra.UI.Controls.Views
             int regularItems = itemCount - separatorCount;
             // Each null entry is a separator taking 4 + 1 + 4 = 9 px. With 7 items and 2
             // separators: 16 + 7 * 30 + 2 * 9 = 244.
-            return (MenuPadding * 2) + (regularItems * MenuItemHeight) + (separatorCount * (SeparatorMargin * 2 + 1));
+            return (MenuPadding * 2) + (regularItems * MenuItemHeight) + (separatorCount * (SeparatorMargin * 2 + SeparatorHeight));
         }
 
         private void BuildMenuContent()
@@ -148,14 +148,14 @@ namespace CyreTra.UI.Controls.Views
                     {
                         g.DrawLine(pen, separatorX, separatorY, separatorX + separatorWidth, separatorY);
                     }
-                    y += SeparatorMargin + 1;
+                    y += SeparatorMargin + SeparatorHeight;
                     continue;
                 }
 
                 bool isSelected = i == _selectedIndex;
 
                 // Inset rounded rectangle for the item
-                var itemRect = new RectangleF(8, y, MenuWidth - 16, MenuItemHeight);
+                var itemRect = new RectangleF(MenuPadding, y, MenuWidth - MenuPadding * 2, MenuItemHeight);
 
                 // Highlight background with rounded corners
                 if (isSelected)
@@ -223,7 +223,7 @@ namespace CyreTra.UI.Controls.Views
             {
                 if (items[i] == null)
                 {
-                    currentY += (SeparatorMargin * 2) + 1;
+                    currentY += (SeparatorMargin * 2) + SeparatorHeight;
                     continue;
                 }
 
@@ -256,7 +256,7 @@ namespace CyreTra.UI.Controls.Views
             {
                 if (items[i] == null)
                 {
-                    currentY += (SeparatorMargin * 2) + 1;
+                    currentY += (SeparatorMargin * 2) + SeparatorHeight;
                     continue;
                 }
 

@@ -138,11 +138,11 @@ namespace CyreTra.UI.Controls.Views
         (
             x: 0f,
             y: 0f,
-            width: 120f,
+            width: MenuWidth,
             height: CalculateMenuHeight()
         );
 
-using (var path = GraphicsPathHelper.CreateRoundedRect(rect, 6f))
+using (var path = GraphicsPathHelper.CreateRoundedRect(rect, MenuBorderRadius))
 {
     g.FillPath(MelratiaTheme.MelratiaAccentLinesColor, path);
 }

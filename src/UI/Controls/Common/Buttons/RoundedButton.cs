@@ -13,7 +13,7 @@ namespace CyreTra.UI.Controls.Common.Buttons
     public abstract class RoundedButton : Drawable
     {
         private string _text = "Button";
-        private int _radius = 10;
+        private int _radius = DefaultBorderRadius;
         private Font _font = SystemFonts.Default();
 
         private const int DefaultWidth = 120;

@@ -12,9 +12,9 @@ namespace CyreTra.UI.Controls.Common.TextBoxes
     /// </summary>
     public class RoundedTextBox : PixelLayout
     {
-        private int _radius = 10;
-        private int _borderThickness = 1;
-        private Padding _padding = new Padding(10, 5);
+        private int _radius = DefaultBorderRadius;
+        private int _borderThickness = DefaultBorderThickness;
+        private Padding _padding = new Padding(DefaultPaddingH, DefaultPaddingV);
         private string _placeholderText = string.Empty;
 
         private Color _borderColorNormal = Colors.Gray;
