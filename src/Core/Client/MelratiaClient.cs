@@ -683,7 +683,7 @@ namespace CyreTra.Core.Client
 
         public async Task StopAsync(bool cleanSessionInfo = false, bool terminateRemoteSession = false)
         {
-            // End the reconnect loop FIRST so a Stop racing the async OnClosed branch cannot respawn
+            // End the reconnect loop FIRST so a Stop racing the receive loop's reconnect trigger cannot respawn
             // one. Only Start resets this flag; a stale true here would make ReconnectAsync abort.
             ConnectionStatus currentStatus;
             CancellationTokenSource reconnectCts;
@@ -1254,8 +1254,8 @@ namespace CyreTra.Core.Client
                     reconnectCts = _reconnectCts;
                 }
                 // Kill the reconnect loop so a Ctrl+N mid-backoff cannot revive a
-                // disposed instance — SessionManager.Instance resolves to a fresh client
-                // on the next access, and that new client must own its own reconnect lifecycle.
+                // disposed instance — the connection manager creates a fresh client
+                // on the next start, and that new client must own its own reconnect lifecycle.
                 reconnectCts?.Cancel();
                 // Cancelling the client-wide token first breaks the receive loop and any sends
                 // before StopAsync runs in the background.

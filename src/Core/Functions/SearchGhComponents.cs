@@ -477,7 +477,7 @@ namespace CyreTra.Core.Functions
                 Logger.Info("Setting active document on grasshopper...");
 
                 var documentId = parameters?["document_id"]?.ToString();
-                // The document is resolved, and checked by requireSolution, before any UI work, so
+                // The document is resolved, and checked by ensureReady, before any UI work, so
                 // an unknown id fails without touching the canvas.
                 GH_Document targetDoc = Utils.ResolveTargetDocument(documentId, ensureReady: true);
 

@@ -66,8 +66,8 @@ public readonly struct PromptDecorationContext
     public IReadOnlyList<(string DocumentId, string DocumentName)> OpenGhDocs { get; }
 
     /// <summary>
-    /// The foreground / "original spot" Grasshopper document, as seen by
-    /// <c>GrasshopperConnection.GetActiveExecutionDocument</c>. Empty tuple when GH isn't
+    /// The foreground / "original spot" Grasshopper document, as seen on
+    /// the active Grasshopper canvas. Empty tuple when GH isn't
     /// running or none of its open documents look like an active definition.
     /// </summary>
     public (string DocumentId, string DocumentName) ActiveGhDoc { get; }

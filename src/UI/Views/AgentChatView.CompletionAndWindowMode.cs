@@ -474,7 +474,7 @@ namespace CyreTra.UI.Views
 
         /// <summary>
         /// Initializes window mode container and timer.
-        /// Called after InitializeUI to set up expand/collapse transitions.
+        /// Called at the start of BuildUI to set up expand/collapse transitions.
         /// </summary>
         private void InitializeWindowMode()
         {
@@ -648,7 +648,7 @@ namespace CyreTra.UI.Views
             }
             else
             {
-                targetMode = _chatInputMode; // AgentMode or PlanReviewMode
+                targetMode = _chatInputMode; // keep the current mode
             }
 
             // When returning to WaitingMode outside the thinking phase, reset the max-height flag.

@@ -119,7 +119,7 @@ namespace CyreTra.UI.Views
                 
         // Input box and buttons
         private ChatInputArea _inputBox;
-        private int _inputBoxAbsoluteY = 0;  // tracked in ConfigureMainStateLayout for popup positioning
+        private int _inputBoxAbsoluteY = 0;  // tracked in OnWindowResize for popup positioning
         private SendButton _sendBtn;
         private ImageBasedButton _expandCollapseBtn;
         private SelectionIndicator _selectionIndicator;
@@ -261,7 +261,7 @@ namespace CyreTra.UI.Views
         // Pre-created GH plugin popup window
         private GhPluginPopupWindow _ghPluginPopupWindow;
 
-        // Tracks during OnWindowPreLoad where layout shouldn't run
+        // Set while ApplyState or a send rearranges the controls, when layout shouldn't run
         private bool _layoutSuspended = false;
 
         // Prevents reentrant OnWindowResize calls
@@ -584,7 +584,7 @@ namespace CyreTra.UI.Views
                 return;
             }
 
-            // Only for result mode and WaitingMode (not NormalMode)
+            // Only for result mode and WaitingMode (not AgentMode)
             if (_chatInputMode != ChatInputMode.CollapsedResultMode
                 && _chatInputMode != ChatInputMode.WaitingMode)
             {
@@ -712,7 +712,7 @@ namespace CyreTra.UI.Views
                 else
                 {
                     // Only show current turn's messages (index >= _collapsedStreamingStartIndex),
-                    // filtering out DirectMessage (role 0) — those are shown via _streamingDirectMessage overlay
+                    // filtering out AgentDirect messages — those are shown via _streamingDirectMessage overlay
                     displayMessages = _activeConversation
                         .Skip(_collapsedStreamingStartIndex)
                         .Where(m => m.Role != MessageRole.AgentDirect)
