@@ -1071,8 +1071,7 @@ namespace CyreTra.Core.Adapter
 
         private void ScheduleRegistrationTimeout(CancellationToken ct)
         {
-            // Six times the handshake constant, so 60000 ms with the value above.
-            Task.Delay(DuplicateCheckTimeoutMs * 6, ct)
+            Task.Delay(CadRegistrationAttempt.RegistrationTimeoutMs, ct)
                 .ContinueWith(task =>
                 {
                     if (task.IsCanceled) return; // the channel closed first — a real outcome

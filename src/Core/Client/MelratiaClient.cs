@@ -1338,7 +1338,7 @@ namespace CyreTra.Core.Client
                         p.CancelRegistration.Dispose();
                         // The handler is told about the stop timeout before the task is cancelled,
                         // so it can react while the caller is still awaiting.
-                        try { p.OnEvent?.Invoke("agent_stop_timeout", new JObject()); }
+                        try { p.OnEvent?.Invoke(AgentStreamingService.SyntheticStopTimeoutEvent, new JObject()); }
                         catch (Exception ex) { Logger.Debug("stop-timeout handler threw: " + ex.Message); }
                         p.Tcs.TrySetCanceled();
                     }

@@ -36,7 +36,7 @@ public class RenderFidelityPromptDecorator : IPromptDecorator
         // viewport=Perspective; mode=Rendered; " followed by the fidelity instruction. Empty
         // fields are left out.
         var sb = new System.Text.StringBuilder();
-        sb.Append("function=render");
+        sb.Append($"function={Function}");
         if (!string.IsNullOrEmpty(ctx.ActiveViewportName))
         {
             sb.Append("; viewport=" + ctx.ActiveViewportName);

@@ -241,7 +241,7 @@ namespace CyreTra.Core.Common.Storage
             try
             {
                 string storageDir = StoragePathProvider.GetApplicationStorageDirectory();
-                string sourceFile = Path.Combine(storageDir, "task-history.dat");
+                string sourceFile = Path.Combine(storageDir, FileName + ".dat");
                 
                 // No file means nothing to copy, so this returns null.
                 if (!File.Exists(sourceFile))
