@@ -1847,23 +1847,8 @@ namespace CyreTra.Core.Client
                 Logger.Warning("Cannot send approval response: WebSocket not connected");
                 return;
             }
-            try
-            {
-                var bytes = Encoding.UTF8.GetBytes(messageJson);
-                await sendLock.WaitAsync(cancellationTokenSource.Token);
-                try
-                {
-                    await webSocket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, cancellationTokenSource.Token);
-                }
-                finally
-                {
-                    sendLock.Release();
-                }
-            }
-            catch (Exception ex)
-            {
-                Logger.Error("Error sending approval response: " + ex.Message);
-            }
+            // Goes through the shared send path, so it takes the same send lock as every other send.
+            await SendResponseAsync(messageJson);
         }
 
         private void HandleAgentResponse(string messageType, JObject data)
