@@ -202,13 +202,16 @@ namespace CyreTra.Core.Adapter
                 Logger.Info("[adapter] Reporting the document to the desktop app without registering it");
             }
 
-            CancellationToken handshakeToken = _cts.Token;
-            bool handshakeOk = await PerformHandshakeAsync(handshakeToken).ConfigureAwait(false);
+            // Capture the linked token once: the handshake and the closures below run later, on
+            // whatever thread the dispatcher chooses, and reading _cts then would race its
+            // null-out in CleanupAsync.
+            CancellationToken token = _cts.Token;
+            bool handshakeOk = await PerformHandshakeAsync(token).ConfigureAwait(false);
             if (!handshakeOk)
             {
                 // A failed handshake after cancellation is reported as stopping, not as a refusal,
                 // so a shutdown does not look like the Desktop rejecting the plugin.
-                if (handshakeToken.IsCancellationRequested)
+                if (token.IsCancellationRequested)
                 {
                     Logger.Debug("[adapter] Handshake interrupted — connection is stopping, not reporting as refused");
                 }
@@ -220,10 +223,6 @@ namespace CyreTra.Core.Adapter
                 return false;
             }
 
-            // Capture the linked token once: the closures below run later, on whatever
-            // thread the dispatcher chooses, and reading _cts then would race its
-            // null-out in CleanupAsync.
-            CancellationToken token = _cts.Token;
             _commandQueue = new ToolCommandQueue(
                 CommandQueueCapacity,
                 item => CadToolDispatcher.HandleCommandAsync(
