@@ -214,7 +214,8 @@ namespace CyreTra.UI.Controls.Views
             if (_commands.Count == 0) return;
             // Wraps around within the drawn rows: from index 0 it goes to the last visible item;
             // from -1 with 3 items it goes to (−2 + 3) % 3 = 1.
-            _selectedIndex = (_selectedIndex - 1 + Math.Min(_commands.Count, MaxVisibleItems)) % Math.Min(_commands.Count, MaxVisibleItems);
+            int visibleCount = Math.Min(_commands.Count, MaxVisibleItems);
+            _selectedIndex = (_selectedIndex - 1 + visibleCount) % visibleCount;
             _content.Invalidate();
         }
 
