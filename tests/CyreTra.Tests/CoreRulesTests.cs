@@ -5,8 +5,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using CyreTra.Core;
 using CyreTra.Core.Adapter;
+using CyreTra.Core.Client;
 using CyreTra.Core.Config;
 using CyreTra.Core.Functions;
+using InterruptionType = CyreTra.Core.TaskManagement.InterruptionType;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -86,6 +88,14 @@ namespace CyreTra.Tests
             Assert.Equal("user-1", loaded.LastAuthedUserId);
             Assert.True(loaded.HasShownSyncHintForDocument("ab-1"));
             Assert.True(File.Exists(Path.Combine(storage.Root, "settings.json")));
+        }
+
+        [Fact]
+        public void InterruptionClassifier_NamesTheIterationLimit_EvenWhenTheMessageNamesTheAgent()
+        {
+            Assert.Equal(InterruptionType.MaxInterationsExceeded,
+                InterruptionClassifier.Classify("Agent stopped: reached max iterations (25)"));
+            Assert.Equal(InterruptionType.AgentInternalError, InterruptionClassifier.Classify("agent crashed"));
         }
 
         [Theory]

@@ -93,12 +93,12 @@ namespace CyreTra.Core.Client
                 return InterruptionType.NetworkError;
             if (lower.Contains("tool") && lower.Contains("error"))
                 return InterruptionType.ToolExecutionError;
-            // This check comes before the iteration one, so "agent hit max iterations" yields
-            // AgentInternalError.
-            if (lower.Contains("agent") || lower.Contains("react"))
-                return InterruptionType.AgentInternalError;
+            // This check comes before the agent one, so "agent hit max iterations" yields
+            // MaxInterationsExceeded.
             if (lower.Contains("max iteration") || lower.Contains("iteration limit"))
                 return InterruptionType.MaxInterationsExceeded;
+            if (lower.Contains("agent") || lower.Contains("react"))
+                return InterruptionType.AgentInternalError;
 
             return InterruptionType.AgentInternalError;
         }
