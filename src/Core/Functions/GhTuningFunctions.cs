@@ -589,6 +589,9 @@ namespace CyreTra.Core.Functions
                             throw new Exception($"New target port '{newToPortRef.PortName}' not found on '{rawNewToNode}'.");
                         Utils.ConnectTo(source, newTarget, newEdge, targetDoc);
                     }
+                    // NewSolution(false) recomputes only expired objects, so the current target,
+                    // whose modifiers or wire changed, is expired first.
+                    currentTarget.ExpireSolution(false);
                     // The new solution runs for both paths, and only after the wiring is final.
                     targetDoc.NewSolution(expireAllObjects: false);
                 });
