@@ -45,22 +45,29 @@ namespace CyreTra.Core.Functions
                     ?? throw new InvalidOperationException($"Component '{comp.Name}' does not implement " +
                         "IGH_VariableParameterComponent. Cannot add/remove ports on this component type.");
 
-                // All mutations dispatch as one UI-thread job.
-                var applied = Utils.RunOnGhUiThread(() => ApplyAll(comp, vp, ops));
-
-                // One final maintenance pass after the batch, then solve synchronously.
-                Utils.RunOnGhUiThread(() =>
+                JArray applied;
+                try
                 {
-                    // Maintenance runs once after the whole batch rather than after each
-                    // operation, so indices stay stable while the batch runs.
-                    comp.Params.OnParametersChanged();
-                    vp.VariableParameterMaintenance();
-                    // The solution is only expired here, with no recompute; the synchronous solve
-                    // that follows does the recompute.
-                    comp.ExpireSolution(recompute: false);
-                });
-                // The solve is bounded at 15 s, within the 45 s tool timeout.
-                Utils.SolveSynchronously(comp.OnPingDocument(), timeoutMs: 15000);
+                    // All mutations dispatch as one UI-thread job.
+                    applied = Utils.RunOnGhUiThread(() => ApplyAll(comp, vp, ops));
+                }
+                finally
+                {
+                    // One final maintenance pass after the batch, then solve synchronously. It runs
+                    // after a failed operation too, since the operations before it stay applied.
+                    Utils.RunOnGhUiThread(() =>
+                    {
+                        // Maintenance runs once after the whole batch rather than after each
+                        // operation, so indices stay stable while the batch runs.
+                        comp.Params.OnParametersChanged();
+                        vp.VariableParameterMaintenance();
+                        // The solution is only expired here, with no recompute; the synchronous solve
+                        // that follows does the recompute.
+                        comp.ExpireSolution(recompute: false);
+                    });
+                    // The solve is bounded at 15 s, within the 45 s tool timeout.
+                    Utils.SolveSynchronously(comp.OnPingDocument(), timeoutMs: 15000);
+                }
 
                 return new JObject
                 {
